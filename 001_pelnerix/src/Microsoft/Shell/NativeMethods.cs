@@ -1,0 +1,45 @@
+using System;
+using System.ComponentModel;
+using System.Runtime.InteropServices;
+using System.Security;
+namespace Microsoft.Shell
+{
+    [SuppressUnmanagedCodeSecurity]
+    internal static class NativeMethods
+    {
+        public delegate IntPtr MessageHandler(WM uMsg, IntPtr wParam, IntPtr lParam, out bool handled);
+        [DllImport("shell32.dll", EntryPoint = "CommandLineToArgvW", CharSet = CharSet.Unicode)]
+        private static extern IntPtr _CommandLineToArgvW([MarshalAs(UnmanagedType.LPWStr)] string cmdLine, out int numArgs);
+        /// <summary>
+        /// Splits a command line into separate arguments using the shell's quoting rules.
+        /// </summary>
+        public static string[] CommandLineToArgvW(string cmdLine)
+        {
+            var ptrToStringArray = IntPtr.Zero;
+            try
+            {
+                var number = 0;
+                ptrToStringArray = _CommandLineToArgvW(cmdLine, out number);
+                if (ptrToStringArray == IntPtr.Zero)
+                    throw new Win32Exception();
+                var strArray = new string[number];
+                for (var index = 0; index < number; ++index)
+                {
+                    // Entries are pointer-sized, so the offset scales with process bitness (4 or 8
+                    // bytes per entry).
+                    var ptr = Marshal.ReadIntPtr(ptrToStringArray, index * Marshal.SizeOf(typeof(IntPtr)));
+                    strArray[index] = Marshal.PtrToStringUni(ptr);
+                }
+                return strArray;
+            }
+            finally
+            {
+                // Strings are copied out before the array is freed, so the returned array stays
+                // valid.
+                _LocalFree(ptrToStringArray);
+            }
+        }
+        [DllImport("kernel32.dll", EntryPoint = "LocalFree", SetLastError = true)]
+        private static extern IntPtr _LocalFree(IntPtr hMem);
+    }
+}

@@ -1,0 +1,62 @@
+using log4net;
+using System;
+using System.Reflection;
+
+namespace pelnerix
+{
+	public class OutlookEmailAccount : IEmailAccount
+	{
+		private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
+		public string Name { get; set; }
+
+		private string _profileName;
+		public string ProfileName
+		{
+			get
+			{
+				// Only null falls back to "Outlook"; an empty string is returned as is.
+				return _profileName ?? "Outlook";
+			}
+			set
+			{
+				_profileName = value;
+			}
+		}
+
+		public string ProfilesKey { get; set; }
+
+		public string ProfileNum { get; set; }
+
+		public string BackupNewSig { get; set; }
+		public string BackupFwdSig { get; set; }
+		public string BackupReplySig { get; set; }
+
+		private string _DisplayName;
+		/// <summary>
+		/// Example: display name "Work" with Name "Sales" gives "Work (Sales)"; a blank display
+		/// name yields Name alone.
+		/// </summary>
+		public string DisplayName
+		{
+			get
+			{
+				if (String.IsNullOrWhiteSpace(_DisplayName))
+				{
+					return this.Name;
+				}
+				if (!String.IsNullOrWhiteSpace(this.Name))
+				{
+					return _DisplayName + " (" + this.Name + ")";
+				}
+				return _DisplayName;
+			}
+			set
+			{
+				_DisplayName = value;
+			}
+		}
+
+		public string OutlookDisplayName { get; set; }
+	}
+}
