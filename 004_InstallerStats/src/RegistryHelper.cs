@@ -2,13 +2,13 @@ using Microsoft.Win32;
 using System;
 using System.Text;
 
-namespace InstallerStats {
+namespace pelnerix.Utilities {
     public static class RegistryHelper {
 
         /// <summary>
         /// Returns an empty string when the value is missing or of an unhandled kind such as DWord.
         /// </summary>
-        public static string GetRegValueAsString(RegistryKey key, string valueName) {
+        public static string GetRegValueAsString(this RegistryKey key, string valueName) {
             string Value = "";
             if (!RegValueExists(key, valueName)) {
                 return Value;
@@ -48,7 +48,7 @@ namespace InstallerStats {
         /// An existing value keeps its kind, and defaultKind applies only to new values. Returns
         /// false for kinds other than String and Binary, leaving the value unchanged.
         /// </summary>
-        public static bool SetRegValueFromString(RegistryKey key, string valueName, string value, RegistryValueKind defaultKind = RegistryValueKind.String) {
+        public static bool SetRegValueFromString(this RegistryKey key, string valueName, string value, RegistryValueKind defaultKind = RegistryValueKind.String) {
             RegistryValueKind kind = defaultKind;
             if (RegValueExists(key, valueName)) {
                 kind = key.GetValueKind(valueName);
@@ -76,9 +76,17 @@ namespace InstallerStats {
             }
         }
         /// <summary>
+        /// Returns <paramref name="defaultValue"/> when the value is missing or not a DWORD.
+        /// </summary>
+        public static int GetRegValueAsInt(this RegistryKey key, string valueName, int defaultValue) {
+            object value = key.GetValue(valueName);
+            return value is int intValue ? intValue : defaultValue;
+        }
+
+        /// <summary>
         /// A value whose data is null counts as missing.
         /// </summary>
-        public static bool RegValueExists(RegistryKey key, string valueName) {
+        public static bool RegValueExists(this RegistryKey key, string valueName) {
             if (key.GetValue(valueName) == null) {
                 return false;
             }

@@ -1,6 +1,7 @@
 using Microsoft.Win32;
 using System;
 using System.Dynamic;
+using pelnerix.Utilities;
 
 namespace InstallerStats {
     public static class Statistics {

@@ -79,7 +79,7 @@ namespace pelnerix.Models
             }
         }               
 
-        public override int StatisticsId { get { return (int)EmailClientService.StatisticsIDs.Mailbird; } } 
+        public override int StatisticsId { get { return (int)StatisticsIds.Mailbird; } } 
 
         //
         // Install the signature for the user

@@ -27,12 +27,13 @@ namespace pelnerix.Models
         public bool OnReplySupported { get { return true; } }
         public bool OnReplyFwdSupported { get { return false; } }
         
+        public bool GlobalSignature { get { return false; } }
         public bool UsesFiles { get { return false; } }
 
         public List<IEmailAccount> Accounts { get; private set; }
 
         public bool RequiresRestart { get { return true; } }
-        public int StatisticsId { get { return (int)EmailClientService.StatisticsIDs.eMClient; } }
+        public int StatisticsId { get { return (int)StatisticsIds.eMClient; } }
 
         public string ExePath { get; protected set; }
         

@@ -180,11 +180,11 @@ namespace pelnerix.ViewModels
                 return null;
             }
 
-            if (result.Status == SignatureStatusEnum.OK)
+            if (result.Status == SignatureStatusEnum.Valid)
                 KeyNotFoundTracker.Clear(key);
 
             // Only rewrite the signature when its content has actually changed
-            if (result.Status == SignatureStatusEnum.OK &&
+            if (result.Status == SignatureStatusEnum.Valid &&
                 !StringUtils.MD5Hash(Definition.KeyHTML).Equals(StringUtils.MD5Hash(result.Html)))
             {
                 if (client == null || account == null)
@@ -380,7 +380,7 @@ namespace pelnerix.ViewModels
                     return false;
 
                 ErrorMessageTooltip = result.CheckMessage;
-                if (result.Status != SignatureStatusEnum.OK)
+                if (result.Status != SignatureStatusEnum.Valid)
                     return false;
 
                 // Key, HTML and timestamp are only overwritten on a new definition. An installed

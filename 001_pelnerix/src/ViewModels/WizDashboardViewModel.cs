@@ -239,6 +239,8 @@ namespace pelnerix.ViewModels
 			}
 		}
 
+		public SignatureDefinitionItemViewModel CurrentSignature => ParentViewModel.CurrentSignature;
+
 		/// <summary>
 		/// Assumes a current signature exists when not in key mode; unlike CurrentFileName it has
 		/// no null check.
@@ -334,7 +336,7 @@ namespace pelnerix.ViewModels
 
                                var sigResult = SignatureMethods.CheckSignature(key);
 
-                               if (sigResult.Status != SignatureStatusEnum.OK)
+                               if (sigResult.Status != SignatureStatusEnum.Valid)
                                {
 		                           var message = new SignatureNotificationMessage(
 			                           sigResult.Status == SignatureStatusEnum.NotFound

@@ -78,7 +78,7 @@ namespace pelnerix.Views
                 }
                 catch
                 {
-                    color = (int)PaletteColors.LightBlue;
+                    color = (int)PaletteColors.AppDefault;
                 }
                 return Palette.FirstOrDefault(x => x.Color == color);
             }
