@@ -1,0 +1,4 @@
+using Xunit;
+
+// The tests share one emulated registry, environment variables and local ports.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
