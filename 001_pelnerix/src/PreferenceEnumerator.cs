@@ -163,6 +163,7 @@ namespace pelnerix
                     if (currPref.FullName.Equals(pref.FullName, StringComparison.InvariantCultureIgnoreCase))
                     {
                         NewPrefsLines.RemoveAt(i);
+                        UnsavedChanges = true;
                     }
                 }
             }
