@@ -1,0 +1,25 @@
+namespace pelnerix.Models.EmClient;
+
+/// <summary>
+/// Primitive type codes; the numbers are read from serialized data, so they must stay as they are.
+/// </summary>
+public enum PrimitiveTypeEnumeration
+{
+    Boolean = 1,
+    Byte = 2,
+    Char = 3,
+    Decimal = 5,
+    Double = 6,
+    Int16 = 7,
+    Int32 = 8,
+    Int64 = 9,
+    SByte = 10,
+    Single = 11,
+    TimeSpan = 12,
+    DateTime = 13,
+    UInt16 = 14,
+    UInt32 = 15,
+    UInt64 = 16,
+    Null = 17,
+    String = 18
+}
