@@ -260,6 +260,7 @@ namespace pelnerix.Api.Repository
                 if (!File.Exists(dbName))
                 {
                     log.Info("Missing databse in location " + dbName);
+                    Directory.CreateDirectory(AppPath);
                     CreateDatabase(dbName);
                 }
 
