@@ -127,7 +127,7 @@ namespace pelnerix
             {
                 if (oldAccount?.ProfilesKey != null)
                 {
-                    string oldAccountRegKeyPath = @"SOFTWARE\Microsoft\Office\" + Version + @"\Outlook\Profiles\" + account.ProfileName + @"\" + oldAccount.ProfilesKey + @"\" + oldAccount.ProfileNum;
+                    string oldAccountRegKeyPath = @"SOFTWARE\Microsoft\Office\" + Version + @"\Outlook\Profiles\" + oldAccount.ProfileName + @"\" + oldAccount.ProfilesKey + @"\" + oldAccount.ProfileNum;
                     using (RegistryKey localKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, this.RegView))
                     {
                         using (RegistryKey key = localKey.OpenSubKey(oldAccountRegKeyPath, RegistryKeyPermissionCheck.ReadWriteSubTree))

@@ -11,6 +11,8 @@ using Microsoft.Win32;
 
 #endregion
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Pelnerix.Tests")]
+
 namespace pelnerix.Helper
 {
     /// <summary>
