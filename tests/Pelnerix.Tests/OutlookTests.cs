@@ -45,7 +45,8 @@ namespace Pelnerix.Tests
 
         private static OutlookEmailClient Setup(string version, params string[] profiles)
         {
-            Registry.LocalMachine.CreateSubKey($@"SOFTWARE\Microsoft\Office\{version}\Outlook\InstallRoot").Dispose();
+            using (var root = Registry.LocalMachine.CreateSubKey($@"SOFTWARE\Microsoft\Office\{version}\Outlook\InstallRoot"))
+                root.SetValue("Path", @"C:\Program Files\Microsoft Office\Office\");
             foreach (var profile in profiles.DefaultIfEmpty("Outlook"))
                 using (var key = Registry.CurrentUser.CreateSubKey(AccountKey(version, profile)))
                     key.SetValue("Account Name", Encoding.Unicode.GetBytes(profile + "@x.org\0"), RegistryValueKind.Binary);
