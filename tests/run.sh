@@ -9,7 +9,7 @@ run=$(mktemp -d)
 mkdir -p "$run/registry" "$run/appdata" "$run/localappdata" "$run/programdata" "$run/profile" "$run/temp"
 out="$run/xunit.txt"
 HOME="$run" MONO_REGISTRY_PATH="$run/registry" MONO_IOMAP=all \
-APPDATA="$run/appdata" LOCALAPPDATA="$run/localappdata" PROGRAMDATA="$run/programdata" programdata="$run/programdata" \
+APPDATA="$run/appdata" appdata="$run/appdata" LOCALAPPDATA="$run/localappdata" localappdata="$run/localappdata" PROGRAMDATA="$run/programdata" programdata="$run/programdata" \
 USERPROFILE="$run/profile" TEMP="$run/temp" TMPDIR="$run/temp" \
   mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
   tests/Pelnerix.Tests/bin/Debug/net48/Pelnerix.Tests.dll -noshadow 2>&1 | tee "$out"
