@@ -92,9 +92,14 @@ namespace Hardcodet.Wpf.TaskbarNotification
                 return;
             }
             var child = _balloon.Child;
-            child?.RaiseEvent(new RoutedEventArgs(BalloonClosingEvent, child));
-            _balloon.IsOpen = false;
-            _balloon.Child = null;
+            var args = new RoutedEventArgs(BalloonClosingEvent, child);
+            child?.RaiseEvent(args);
+            // A handler that marks the event handled closes the popup itself (e.g. after a fade).
+            if (!args.Handled)
+            {
+                _balloon.IsOpen = false;
+                _balloon.Child = null;
+            }
             _balloon = null;
         }
 

@@ -1,10 +1,26 @@
-// PLACEHOLDER (lead): replaced by the screens helper.
+using GalaSoft.MvvmLight;
+
 namespace pelnerix.ViewModels
 {
-    public class StarRatingState : GalaSoft.MvvmLight.ObservableObject
+    /// <summary>
+    /// One star of the dashboard rating: its value (1 to 5) and whether it is lit.
+    /// </summary>
+    public class StarRatingState : ObservableObject
     {
-        public StarRatingState(bool isChecked, int starValue) { IsChecked = isChecked; StarValue = starValue; }
+        private bool _isChecked;
+
+        public StarRatingState(bool isChecked, int starValue)
+        {
+            _isChecked = isChecked;
+            StarValue = starValue;
+        }
+
         public int StarValue { get; }
-        public bool IsChecked { get; set; }
+
+        public bool IsChecked
+        {
+            get => _isChecked;
+            set => Set(ref _isChecked, value);
+        }
     }
 }

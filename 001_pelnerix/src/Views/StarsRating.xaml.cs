@@ -8,7 +8,7 @@ namespace pelnerix.Views
     public partial class StarsRating : UserControl
     {
         /// <summary>
-        /// Markup-only control; the XAML holds only the ThumbUp image.
+        /// Markup-only control; it binds the dashboard view model's stars and rating commands.
         /// </summary>
         public StarsRating()
         {
