@@ -175,7 +175,9 @@ namespace ValreNia
             }
             try
             {
+                _mainWindow.Show();
                 _mainWindow.WindowState = WindowState.Normal;
+                _mainWindow.ShowInTaskbar = true;
                 _mainWindow.Activate();
             }
             catch (Exception ex)
