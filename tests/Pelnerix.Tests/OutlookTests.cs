@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using Microsoft.Win32;
 using pelnerix;
-using pelnerix.Helper;
 using pelnerix.Models;
 using Xunit;
 
@@ -33,10 +32,13 @@ namespace Pelnerix.Tests
 
         internal static List<IEmailClient> Detect()
         {
-            var reader = EmailClientReader.getInstance();
-            reader.InstalledEmailClients.Clear();
-            reader.InitEmailClients();
-            return reader.InstalledEmailClients.ToList();
+            // EmailClientReader is internal; Mono cannot grant friend access to ValreNia (it fails on its WPF ThemeInfo attribute).
+            var type = typeof(BaseEmailClient).Assembly.GetType("pelnerix.Helper.EmailClientReader");
+            object reader = type.GetMethod("getInstance").Invoke(null, null);
+            var clients = (System.Collections.ObjectModel.ObservableCollection<IEmailClient>)type.GetProperty("InstalledEmailClients").GetValue(reader);
+            clients.Clear();
+            type.GetMethod("InitEmailClients").Invoke(reader, null);
+            return clients.ToList();
         }
 
         private static string AccountKey(string version, string profile = "Outlook") => version == "12.0" || version == "14.0"

@@ -11,7 +11,6 @@ using Microsoft.Win32;
 
 #endregion
 
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Pelnerix.Tests")]
 
 namespace pelnerix.Helper
 {
