@@ -153,7 +153,7 @@ namespace pelnerix.ViewModels
 
             log.Info($"Seeds: pass for push {seeds.PushStamp} finished, {installed.Count} installed, " +
                      $"{results.Count(r => r.Outcome == SeedOutcome.Pending)} pending, " +
-                     $"{results.Count(r => r.Outcome == SeedOutcome.AlreadyInstalled || r.Outcome == SeedOutcome.AlreadyInstalled)} already done, " +
+                     $"{results.Count(r => r.Outcome == SeedOutcome.Skipped || r.Outcome == SeedOutcome.AlreadyInstalled)} already done, " +
                      $"{results.Count(r => r.Outcome == SeedOutcome.NotFound || r.Outcome == SeedOutcome.Failed)} failed");
 
             if (installed.Count == 0)
