@@ -97,7 +97,7 @@ namespace pelnerix.ViewModels
 			
 			// The banner is fetched over HTTPS, so TLS 1.2 is set before the download starts.
 			ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-			_fallback = new BitmapImage(new Uri("pack://application:,,/Resources/banner_fallback.png"));
+			_fallback = new BitmapImage(new Uri("pack://application:,,,/Resources/banner_fallback.png"));
 
 			
 			ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
