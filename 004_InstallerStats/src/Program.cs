@@ -32,7 +32,9 @@ namespace InstallerStats {
             try {
                 HttpClient client = new HttpClient();
                 client.Request.SetBasicAuthentication("dev", "<STATISTICS_PASSWORD>");
-                client.Post(STATISTICS_URL, statistics, "application/json", null);
+                // The StatisticsUrl setting points it at another server; STATISTICS_URL when empty.
+                string url = System.Configuration.ConfigurationManager.AppSettings["StatisticsUrl"];
+                client.Post(string.IsNullOrEmpty(url) ? STATISTICS_URL : url, statistics, "application/json", null);
             } catch { }
         }
     }

@@ -73,9 +73,9 @@ namespace pelnerix.Utilities
                 return;
             }
 
-            // Windows matches the pattern case-insensitively, and the set also ignores case, so
-            // "ValreNia_" and "valrenia_" line up.
-            var files = directoryInfo.GetFiles("valrenia_*.*");
+            // The pattern is written as the files are named: Windows matches it either way, other
+            // systems only in this case.
+            var files = directoryInfo.GetFiles("ValreNia_*.*");
             if (files.Length == 0)
             {
                 return;

@@ -1,0 +1,2 @@
+// Applies the log4net section of ValreNia.exe.config when the first logger is made.
+[assembly: log4net.Config.XmlConfigurator]
