@@ -181,9 +181,11 @@ namespace RaldaRo
             startInfo.RedirectStandardOutput = true;
 
             using (Process process = Process.Start(startInfo))
-            using (AutoResetEvent outputWaitHandle = new AutoResetEvent(false))
-            using (AutoResetEvent errorWaitHandle = new AutoResetEvent(false))
             {
+                // Not disposed here: after a timeout the output handlers still signal them when the
+                // killed setup's streams close.
+                AutoResetEvent outputWaitHandle = new AutoResetEvent(false);
+                AutoResetEvent errorWaitHandle = new AutoResetEvent(false);
                 StringBuilder output = new StringBuilder();
                 StringBuilder error = new StringBuilder();
 
