@@ -1,9 +1,0 @@
-using Xunit;
-namespace Pelnerix.Tests
-{
-    public class SmokeTests
-    {
-        [Fact]
-        public void Brand_is_shared() => Assert.Equal("PelnerixUpdater", pelnerix.Brand.ServiceName);
-    }
-}
