@@ -7,14 +7,14 @@ namespace Pelnerix.Tests
     {
         // The intro view and the dashboard read these animations by resource name; a missing one
         // throws in GetResources.ReadResource.
-        [Theory]
-        [InlineData("pelnerix.Resources.Animations.pelnerix-first-animation-logo.svg")]
-        [InlineData("pelnerix.Resources.Animations.pelnerix-first-animation-speech-intro-17-09-19.svg")]
-        [InlineData("pelnerix.Resources.Animations.pelnerix-first-animation-speech-loop-17-09-19.svg")]
-        [InlineData("pelnerix.Resources.Animations.pelnerix-success-placeholder-17-09-19.svg")]
-        public void AnimationIsEmbeddedUnderTheNameTheViewsRead(string name)
+        [Fact]
+        public void AnimationsAreEmbeddedUnderTheNamesTheViewsRead()
         {
-            Assert.Contains("<svg", GetResources.ReadResource(name));
+            foreach (var file in new[] { "pelnerix-first-animation-logo.svg", "pelnerix-first-animation-speech-intro-17-09-19.svg",
+                "pelnerix-first-animation-speech-loop-17-09-19.svg", "pelnerix-success-placeholder-17-09-19.svg" })
+            {
+                Assert.Contains("<svg", GetResources.ReadResource("pelnerix.Resources.Animations." + file));
+            }
         }
     }
 }

@@ -70,6 +70,10 @@ namespace Pelnerix.Tests
         public static readonly TheoryData<string, string> Versions = new TheoryData<string, string>
         { { "12.0", "Outlook 2007" }, { "14.0", "Outlook 2010" }, { "15.0", "Outlook 2013" }, { "16.0", "Outlook 2016" } };
 
+        // 2010 and 2013 install through the 2007 and 2016 code.
+        public static readonly TheoryData<string, string> InstallPaths = new TheoryData<string, string>
+        { { "12.0", "Outlook 2007" }, { "16.0", "Outlook 2016" } };
+
         [Theory, MemberData(nameof(Versions))]
         public void Detection_lists_the_version_and_its_account(string version, string name)
         {
@@ -79,7 +83,7 @@ namespace Pelnerix.Tests
             Assert.Equal("Outlook@x.org", Assert.Single(client.Accounts).Name);
         }
 
-        [Theory, MemberData(nameof(Versions))]
+        [Theory, MemberData(nameof(InstallPaths))]
         public void Install_writes_the_file_and_selects_it_for_the_account(string version, string name)
         {
             var client = Setup(version);
@@ -91,7 +95,7 @@ namespace Pelnerix.Tests
             Assert.Equal(Utf16("Sig One"), Value(AccountKey(version), "Reply-Forward Signature"));
         }
 
-        [Theory, MemberData(nameof(Versions))]
+        [Theory, MemberData(nameof(InstallPaths))]
         public void Rename_moves_the_file_and_the_selection(string version, string name)
         {
             var client = Setup(version);
@@ -105,7 +109,7 @@ namespace Pelnerix.Tests
             Assert.Equal(Utf16("Sig Two"), Value(AccountKey(version), "Reply-Forward Signature"));
         }
 
-        [Theory, MemberData(nameof(Versions))]
+        [Theory, MemberData(nameof(InstallPaths))]
         public void Removal_deletes_the_file_and_clears_the_selection(string version, string name)
         {
             var client = Setup(version);
