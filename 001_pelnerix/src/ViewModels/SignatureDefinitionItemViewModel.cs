@@ -152,7 +152,7 @@ namespace pelnerix.ViewModels
             if (result.Status == SignatureStatusEnum.NotFound)
             {
                 // Removal needs three NotFound results in a row, so a single transient miss on the
-                // server does not uninstall a signature. Any OK result resets the count.
+                // server does not uninstall a signature. Any Valid result resets the count.
                 int count = KeyNotFoundTracker.Increment(key);
                 log.Warn($"Signature key {key} not found on server ({count}/3 consecutive polls)");
 

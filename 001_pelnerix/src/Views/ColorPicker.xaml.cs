@@ -66,7 +66,7 @@ namespace pelnerix.Views
             get
             {
                 // The colour is stored on the signature as a PaletteColors name. An unknown or
-                // null name falls back to LightBlue.
+                // null name falls back to AppDefault.
                 var model = this.DataContext as WizDashboardViewModel;
                 if (model == null)
                     return null;
