@@ -10,17 +10,12 @@ namespace pelnerix.Utilities
         public SignatureRename(IEmailClient client, IEmailAccount account, SignatureDefinition definition, IClientRepository repository) : base (client, account, definition, repository) { }
 
         /// <summary>
-        /// False when the client refuses the new name (a signature with that name exists); the
-        /// repository is then left as it was.
+        /// False when the client refuses the new name (a signature with that name exists). The
+        /// caller saves the renamed definition once the client has been reopened.
         /// </summary>
         public bool RenameSignature(string originalName, string newName)
         {
-            if (!Client.UpdateNameSignature(Account, originalName, newName, Definition))
-            {
-                return false;
-            }
-            Repository.SaveSignature(Definition);
-            return true;
+            return Client.UpdateNameSignature(Account, originalName, newName, Definition);
         }
     }
 }
