@@ -124,6 +124,12 @@ namespace pelnerix
 		}
 
 		/// <summary>
+		/// The SIGFILE-folder: one folder per client Name under ProgramData; an empty Name puts
+		/// files directly in the signatures folder.
+		/// </summary>
+		protected string SignatureStoreFolder => Environment.ExpandEnvironmentVariables("%programdata%\\jalnezo\\pelnerix\\signatures\\" + Name + "\\");
+
+		/// <summary>
 		/// Store a signature in the SIGFILE-folder
 		/// </summary>
 		/// <param name="html">Signature html code</param>
@@ -131,9 +137,7 @@ namespace pelnerix
 		/// <returns>Returns stored file name/path if successful, otherwise string.empty.</returns>
 		public string StoreSignature(string html, string name)
 		{
-			// One folder per client Name under ProgramData; an empty Name puts files directly in
-			// the signatures folder.
-			var sigFolder = Environment.ExpandEnvironmentVariables("%programdata%\\jalnezo\\pelnerix\\signatures\\" + Name + "\\");
+			var sigFolder = SignatureStoreFolder;
 			// No-op when the folder already exists.
 			Directory.CreateDirectory(sigFolder);
 			// name is appended as given, so it must already be a valid file name (see
@@ -148,8 +152,7 @@ namespace pelnerix
 
 		public bool SignatureExistsInStore(string name)
 		{
-			// Must build the same path as StoreSignature, or stored signatures will not be found.
-			var sigFolder = Environment.ExpandEnvironmentVariables("%programdata%\\jalnezo\\pelnerix\\signatures\\" + Name + "\\");
+			var sigFolder = SignatureStoreFolder;
 			if (!Directory.Exists(sigFolder))
 			{
 				return false;

@@ -209,11 +209,11 @@ namespace pelnerix.Models
         }
 
         /// <summary>
-        /// Must build the same path as StoreSignature.
+        /// The path StoreSignature writes the signature to.
         /// </summary>
         private string GetStorePath(string name)
         {
-            return Environment.ExpandEnvironmentVariables("%programdata%\\jalnezo\\pelnerix\\signatures\\" + Name + "\\") + name + ".html";
+            return SignatureStoreFolder + name + ".html";
         }
 
         /// <summary>
