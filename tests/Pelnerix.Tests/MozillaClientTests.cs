@@ -138,7 +138,7 @@ namespace Pelnerix.Tests
         {
             var client = Setup("Thunderbird", @"SOFTWARE\Mozilla\Mozilla Thunderbird");
             var before = Identity(PrefsPath("Thunderbird"), id);
-            var definition = new SignatureDefinition { Name = "One", HTML = "<i>1</i>", ForForwards = true };
+            var definition = new SignatureDefinition { Name = "One", HTML = "<i>1</i>", ForReplies = false };
             client.InstallSignature(client.Accounts[account], definition);
             string sigFile = FileOf(Identity(PrefsPath("Thunderbird"), id)["sig_file"]);
 

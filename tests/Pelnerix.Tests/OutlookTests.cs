@@ -6,6 +6,7 @@ using System.Text;
 using Microsoft.Win32;
 using pelnerix;
 using pelnerix.Models;
+using pelnerix.ViewModels;
 using Xunit;
 
 namespace Pelnerix.Tests
@@ -65,7 +66,14 @@ namespace Pelnerix.Tests
 
         private string Sig(string name) => Path.Combine(_appData, "Microsoft", "Signatures", name + ".htm");
 
-        private static SignatureDefinition Definition() => new SignatureDefinition { Name = "Sig One", HTML = "<p>one</p>", ForForwards = true, ForReplies = true };
+        // Built as the add-signature page builds it: a new item's definition, flags left as they start.
+        private static SignatureDefinition Definition()
+        {
+            var definition = new SignatureDefinitionItemViewModel(null).Definition;
+            definition.Name = "Sig One";
+            definition.HTML = "<p>one</p>";
+            return definition;
+        }
 
         public static readonly TheoryData<string, string> Versions = new TheoryData<string, string>
         { { "12.0", "Outlook 2007" }, { "14.0", "Outlook 2010" }, { "15.0", "Outlook 2013" }, { "16.0", "Outlook 2016" } };
@@ -151,7 +159,7 @@ namespace Pelnerix.Tests
             var home = client.Accounts.Single(a => a.Name == "Home@x.org");
             var work = client.Accounts.Single(a => a.Name == "Work@x.org");
             client.InstallSignature(home, Definition());
-            Assert.True(client.InstallSignature(work, new SignatureDefinition { Name = "Sig Two", HTML = "<p>two</p>", ForForwards = true }));
+            Assert.True(client.InstallSignature(work, new SignatureDefinition { Name = "Sig Two", HTML = "<p>two</p>", ForReplies = false }));
             Assert.Equal(Utf16("Sig Two"), Value(AccountKey("16.0", "Work"), "Reply-Forward Signature"));
             Assert.Null(Value(AccountKey("16.0", "Home"), "Reply-Forward Signature"));
         }

@@ -49,9 +49,9 @@ namespace Pelnerix.Tests
             using (var repo = new Repository())
             {
                 var keyed = new SignatureDefinition { Client = "Outlook 2016", Email = "Work (a@x.org)", ShortEmail = "a@x.org", Name = "Keyed",
-                    Key = "K-1", KeyHTML = "<p>key</p>", ClientColor = "Red", SignatureFileName = "Keyed.htm", LastUpdated = "2021-01-02", ForReplies = true };
+                    Key = "K-1", KeyHTML = "<p>key</p>", ClientColor = "Red", SignatureFileName = "Keyed.htm", LastUpdated = "2021-01-02", ForForwards = false };
                 var file = new SignatureDefinition { Client = "Mailbird", Email = "b@x.org", ShortEmail = "b@x.org", Name = "FromFile",
-                    HTML = "<p>file</p>", ClientColor = "Blue", SignatureFileName = "-", ForForwards = true };
+                    HTML = "<p>file</p>", ClientColor = "Blue", SignatureFileName = "-", ForReplies = false };
                 repo.SaveSignature(keyed);
                 repo.SaveSignature(file);
                 Assert.NotEqual(0, keyed.SignatureId);

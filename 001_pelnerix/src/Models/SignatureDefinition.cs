@@ -13,8 +13,9 @@ namespace pelnerix.Models
         private string _name;
         private string _client;
         private string _email;
-        private bool _forReplies;
-        private bool _forForwards;
+        // A new signature is installed for replies and forwards, as the repository upgrade and the seeds set it.
+        private bool _forReplies = true;
+        private bool _forForwards = true;
         private string _lastUpdated;
         private string _signatureFileName;
 
