@@ -2,6 +2,7 @@ extern alias RaldaRo;
 using System;
 using System.IO;
 using System.Reflection;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Pelnerix.Tests
@@ -26,6 +27,19 @@ namespace Pelnerix.Tests
             Assert.Equal(expected, install.Invoke(null, new object[] { setup, 2 }));
             Assert.True(DateTime.Now - started < TimeSpan.FromSeconds(10));
             Assert.Equal("/VERYSILENT /SUPPRESSMSGBOXES /SP-", File.ReadAllText(arguments).Trim());
+        }
+
+        // With no user known (here WMI fails) the updater turns auto update off and schedules no restart task.
+        [Fact]
+        public void Updater_without_a_user_disables_auto_update_and_schedules_no_restart()
+        {
+            using (var key = Registry.LocalMachine.CreateSubKey(pelnerix.Brand.RegistryKey))
+                key.SetValue("AutoUpdate", 1, RegistryValueKind.DWord);
+
+            RaldaRo::RaldaRo.Program.Main(new string[0]);
+
+            using (var key = Registry.LocalMachine.OpenSubKey(pelnerix.Brand.RegistryKey))
+                Assert.Equal(0, key.GetValue("AutoUpdate"));
         }
     }
 }

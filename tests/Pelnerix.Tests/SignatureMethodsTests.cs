@@ -92,5 +92,21 @@ namespace Pelnerix.Tests
                 Assert.Equal(SignatureStatusEnum.NotFound, SignatureMethods.CheckSignature("acme-2").Status);
             }
         }
+
+        // A new key entered for an installed signature is kept, so the periodic update installs its HTML.
+        [Fact]
+        public void Installed_signature_keeps_a_newly_entered_key()
+        {
+            using (var server = new SignatureServerStandIn())
+            {
+                server.Put("acme-2", "<html>v2</html>", March5);
+                var definition = new pelnerix.Models.SignatureDefinition { Key = "acme-1", KeyHTML = "<html>v1</html>", SignatureFileName = "acme-1" };
+                var item = new pelnerix.ViewModels.SignatureDefinitionItemViewModel(null, definition);
+                item.SetKeyToUse("acme-2");
+                for (int i = 0; i < 200 && !item.ContentValidated; i++) System.Threading.Thread.Sleep(50);
+                Assert.True(item.ContentValid);
+                Assert.Equal("acme-2", definition.Key);
+            }
+        }
     }
 }

@@ -209,8 +209,8 @@ namespace pelnerix.ViewModels
                 }
                 catch (Exception)
                 {
-                    // counter can still be 0 here when the lookup or the substring failed, which
-                    // gives names like "name 00".
+                    // Without a display name the raw client name is numbered the same way.
+                    clientDictionary[clientName] = counter = (clientDictionary.TryGetValue(clientName, out counter) ? counter : 0) + 1;
                     Signatures[i].VirtualFileName = clientName + " " + counter.ToString("D2");
                 }
             }
@@ -255,7 +255,7 @@ namespace pelnerix.ViewModels
         {
             try
             {
-                var controller = new System.ServiceProcess.ServiceController(Brand.ServiceName);
+                using var controller = new System.ServiceProcess.ServiceController(Brand.ServiceName);
                 // Windows accepts custom service commands only in the range 128 to 255. The
                 // service then has up to 30 seconds to report Running; a timeout throws and
                 // returns false without shutting down.
@@ -310,7 +310,8 @@ namespace pelnerix.ViewModels
 
                 log.Info($"Signature updates returned: {changedList.Count()}");
 
-                foreach (var signature in Signatures)
+                // A copy, so a signature added on the UI thread meanwhile does not break the loop.
+                foreach (var signature in Signatures.ToList())
                 {
                     string key = signature.Definition.Key;
                     if (string.IsNullOrEmpty(key))
@@ -567,6 +568,7 @@ namespace pelnerix.ViewModels
 
         public void Dispose()
         {
+            _updateSignaturesTimer?.Dispose();
             _signatureRepository.Dispose();
         }
 

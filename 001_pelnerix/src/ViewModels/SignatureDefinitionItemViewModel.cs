@@ -383,11 +383,12 @@ namespace pelnerix.ViewModels
                 if (result.Status != SignatureStatusEnum.Valid)
                     return false;
 
-                // Key, HTML and timestamp are only overwritten on a new definition. An installed
-                // one keeps its stored KeyHTML, so UpdateSignature can still detect the change.
+                // The checked key is always kept; HTML and timestamp are only overwritten on a new
+                // definition. An installed one keeps its stored KeyHTML, so UpdateSignature can
+                // still detect the change.
+                Definition.Key = key;
                 if (_isNew)
                 {
-                    Definition.Key = key;
                     Definition.KeyHTML = result.Html;
                     Definition.LastUpdated = result.LastUpdated;
                 }
@@ -397,12 +398,12 @@ namespace pelnerix.ViewModels
                     string fileName = BaseEmailClient.ValidateSignatureName(key);
                     int i = 1;
                     // Adds a suffix until the name is unique, e.g. key "abc" gives "abc-01", then
-                    // "abc-02". The suffix uses the raw key, not the ValidateSignatureName result,
-                    // and past 99 it keeps only the last two digits.
+                    // "abc-02". The suffix follows the ValidateSignatureName result, and past 99 it
+                    // keeps only the last two digits.
                     while (_mainViewModel.Signatures.FirstOrDefault(d => string.Equals(d.Definition.SignatureFileName, fileName)) != null)
                     {
                         string number = "00" + (i++).ToString();
-                        fileName = key + "-" + number.Substring(number.Length - 2);
+                        fileName = BaseEmailClient.ValidateSignatureName(key) + "-" + number.Substring(number.Length - 2);
                     }
                     Definition.SignatureFileName = fileName;
                 }

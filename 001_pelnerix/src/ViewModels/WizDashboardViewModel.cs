@@ -386,15 +386,24 @@ namespace pelnerix.ViewModels
 
                            // The steps run in order: install, wait 5 seconds to match the
                            // animation, reopen the client, save, then refresh on the UI thread.
-                           // The continuations run even if the install throws.
-                           Task.Run(() => { installer.InstallSignature(); }).ContinueWith(delegate
+                           // A failed install is reported, restarts only a client closed for it and is
+                           // not saved again.
+                           AggregateException failure = null;
+                           Task.Run(() => { installer.InstallSignature(); }).ContinueWith(delegate (Task install)
                            {
+                               failure = install.Exception;
                                Thread.Sleep(5000);
 
                            }).ContinueWith(delegate
                            {
-                               installer.Reopen(false);
-                               ParentViewModel.SignatureRepository.SaveSignature(ParentViewModel.CurrentSignature.Definition);
+                               installer.Reopen(failure != null);
+                               if (failure != null)
+                               {
+                                   log.Error("Signature install failed", failure);
+                                   Messenger.Default.Send(new SignatureNotificationMessage("The signature could not be installed."));
+                               }
+                               else
+                                   ParentViewModel.SignatureRepository.SaveSignature(ParentViewModel.CurrentSignature.Definition);
                                RefreshData();
                            });
                        }));
@@ -565,17 +574,26 @@ namespace pelnerix.ViewModels
                            RunAnimation("pelnerix.Resources.Animations.pelnerix-success-placeholder-17-09-19.svg");
 
                            // Order: remove from the client, wait out the animation, reopen, then
-                           // update the repository and list on the UI thread.
-                           Task.Run(() => { remover.RemoveSignature(); }).ContinueWith(delegate
+                           // update the repository and list on the UI thread. A failed removal is
+                           // reported and keeps the record and the list entry.
+                           AggregateException failure = null;
+                           Task.Run(() => { remover.RemoveSignature(); }).ContinueWith(delegate (Task remove)
                                {
+                                   failure = remove.Exception;
                                    Thread.Sleep(5000);
                                }).ContinueWith(delegate
                                {
-                                   remover.Reopen(false);
+                                   remover.Reopen(failure != null);
                                }).
                                ContinueWith(
                                     delegate
                                     {
+                                        if (failure != null)
+                                        {
+                                            log.Error("Signature removal failed", failure);
+                                            Messenger.Default.Send(new SignatureNotificationMessage("The signature could not be removed."));
+                                            return;
+                                        }
                                         DispatcherHelper.CheckBeginInvokeOnUI(new Action(delegate
                                         {
                                             ParentViewModel.SignatureRepository.DeleteSignature(signature);

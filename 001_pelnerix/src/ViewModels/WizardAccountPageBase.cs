@@ -148,10 +148,9 @@ namespace pelnerix.ViewModels
                 Filter = "HTML Files (*.htm, *.html)|*.htm; *.html|All files|*.*"
             };
 
-            openFileDialog.ShowDialog(Application.Current.MainWindow);
-            // If the dialog is cancelled, FileName is empty and the signature is cleared and
-            // marked as not validated.
-            FileName = openFileDialog.FileName;
+            // A cancelled dialog keeps the file chosen before.
+            if (openFileDialog.ShowDialog(Application.Current.MainWindow) == true)
+                FileName = openFileDialog.FileName;
         });
 
         private void SetKeyUse()

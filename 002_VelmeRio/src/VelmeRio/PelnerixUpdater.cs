@@ -54,10 +54,17 @@ namespace VelmeRio
         {
             try
             {
-                // CleanUp throws if log4net is unconfigured. The catch below swallows that, and
-                // the mutex step is then skipped.
-                LogFileCleanupTask cleanUpTask = new LogFileCleanupTask();
-                cleanUpTask.CleanUp();
+                // CleanUp throws if log4net is unconfigured; that is logged and the mutex step
+                // still runs.
+                try
+                {
+                    LogFileCleanupTask cleanUpTask = new LogFileCleanupTask();
+                    cleanUpTask.CleanUp();
+                }
+                catch (Exception ex)
+                {
+                    log.Error("Log file clean-up failed", ex);
+                }
                 bool aIsNewInstance = false;
 
                 // The first instance keeps ownership until OnStop releases it. Because the mutex
@@ -125,9 +132,9 @@ namespace VelmeRio
                 log.Info($"Stopping service to perform update.");
 
                 // Stops this service through the SCM under the brand's registered name.
-                System.ServiceProcess.ServiceController updateServiceController =
-                    new System.ServiceProcess.ServiceController(pelnerix.Brand.ServiceName);
-                updateServiceController.Stop();
+                using (System.ServiceProcess.ServiceController updateServiceController =
+                    new System.ServiceProcess.ServiceController(pelnerix.Brand.ServiceName))
+                    updateServiceController.Stop();
             }
         }
 
@@ -213,12 +220,14 @@ namespace VelmeRio
                 // Must equal the desktop app's own mutex name, for example
                 // Global\{B75E6B71-EFE6-4F7B-8D63-05EA32454A21}jdoe for the default brand.
                 var amutexName = $@"Global\{_unique}{currentUsername}";
-                var applicationMutex = new Mutex(true, amutexName, out bool createdNew);
+                using var applicationMutex = new Mutex(true, amutexName, out bool createdNew);
 
-                // createdNew means no app instance holds the mutex.
+                // createdNew means no app instance holds the mutex; it is released at once, so the
+                // app can start again if the update does not go ahead.
                 if (createdNew)
                 {
                     log.Debug("Application is not running, perform update");
+                    applicationMutex.ReleaseMutex();
                     return true;
                 }
 

@@ -66,7 +66,8 @@ namespace RaldaRo
 
                 log.Info("Start update installation");
                 string setupFileName = Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine), UPDATER_TEMP_FOLDER, "ValreNiaSetup.exe");
-                InstallNewVersion(setupFileName, InstallTimeoutSeconds);
+                if (!InstallNewVersion(setupFileName, InstallTimeoutSeconds))
+                    throw new Exception("New version installation failed");
                 log.Info("New verion installation finished");
             }
             catch(Exception e)
@@ -92,8 +93,15 @@ namespace RaldaRo
             }
             finally
             {
-                log.Info("Creating task for restart");
-                RestartApplication(userName, Path.Combine(installLocation, "ValreNia.exe"));
+                if (string.IsNullOrEmpty(userName) || string.IsNullOrEmpty(installLocation))
+                {
+                    log.Error("User or install location unknown - no task for restart");
+                }
+                else
+                {
+                    log.Info("Creating task for restart");
+                    RestartApplication(userName, Path.Combine(installLocation, "ValreNia.exe"));
+                }
             }
         }
 
