@@ -77,6 +77,28 @@ namespace Pelnerix.Tests
             }
         }
 
+        [Theory]
+        [InlineData(false)] // a client saved without a key
+        [InlineData(true)]  // a client whose key was cleared and saved
+        public void A_key_entered_for_a_saved_client_is_linked_to_it(bool keyCleared)
+        {
+            var def = new SignatureDefinition { Client = "Mailbird", Email = "b@x.org", Name = "Sig", Key = keyCleared ? "K-1" : "", KeyHTML = keyCleared ? "<p>old</p>" : "" };
+            using (var repo = new Repository())
+            {
+                repo.SaveSignature(def);
+                def.Key = def.KeyHTML = "";
+                repo.SaveSignature(def);
+                def.Key = "K-2"; def.KeyHTML = "<p>key</p>";
+                repo.SaveSignature(def);
+            }
+            using (var repo = new Repository())
+            {
+                var read = repo.GetClient(def.Id);
+                Assert.Equal(("K-2", "<p>key</p>"), (read.Key, read.KeyHTML));
+            }
+            Assert.Equal(1L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM Signature")));
+        }
+
         [Fact]
         public void An_empty_database_file_is_moved_aside_and_replaced_by_the_template()
         {

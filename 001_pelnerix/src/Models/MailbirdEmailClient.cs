@@ -98,8 +98,15 @@ namespace pelnerix.Models
             command.Parameters.AddWithValue("@html", htmlToUse);
             command.Parameters.AddWithValue("@email", account.Name);
 
-            this.ExecSqlCommand(command);
-            this.connection.Close();
+            try
+            {
+                this.ExecSqlCommand(command);
+            }
+            finally
+            {
+                command.Dispose();
+                this.connection?.Close();
+            }
             // "-" is kept as the file name because this client stores signatures in its database
             // instead of a file, yet the definition still needs a value to track.
             definition.SignatureFileName = "-";
@@ -124,27 +131,33 @@ namespace pelnerix.Models
         {
             this.Accounts = new List<IEmailAccount>();
 
-            // Any failure, such as a missing or locked database, is swallowed and leaves an empty
+            // Any failure, such as a missing or locked database, is logged and leaves an empty
             // account list.
             try
             {
-                var reader = this.SelectSqlCommand("SELECT * FROM 'SenderIdentities'");
-                foreach (System.Data.Common.DbDataRecord item in reader)
+                using (var reader = this.SelectSqlCommand("SELECT * FROM 'SenderIdentities'"))
                 {
-                    var row = new MailbirdEmailAccount()
+                    foreach (System.Data.Common.DbDataRecord item in reader)
                     {
-                        Name = item["Email"].ToString(),
-                        DisplayName = item["Name"].ToString() + " (" + item["Email"].ToString() + ")",
-                        ProfileNum = item["Id"].ToString(),
-                        BackupNewSig = "false",
-                        BackupFwdSig = "false",
-                        BackupReplySig = "false"
-                    };
-                    this.Accounts.Add(row);
+                        var row = new MailbirdEmailAccount()
+                        {
+                            Name = item["Email"].ToString(),
+                            DisplayName = item["Name"].ToString() + " (" + item["Email"].ToString() + ")",
+                            ProfileNum = item["Id"].ToString(),
+                            BackupNewSig = "false",
+                            BackupFwdSig = "false",
+                            BackupReplySig = "false"
+                        };
+                        this.Accounts.Add(row);
+                    }
                 }
-                this.connection.Close();
-            } catch (System.Exception)
+            } catch (System.Exception e)
             {
+                BaseEmailClient.log.Error(this.Name + ": Error reading accounts from the database", e);
+            }
+            finally
+            {
+                this.connection?.Close();
             }
 
             return (this.Accounts.Count > 0);
@@ -193,8 +206,15 @@ namespace pelnerix.Models
                 command.Parameters.AddWithValue("@html", htmlToUse);
                 command.Parameters.AddWithValue("@email", account.Name);
 
-                this.ExecSqlCommand(command);
-                this.connection.Close();
+                try
+                {
+                    this.ExecSqlCommand(command);
+                }
+                finally
+                {
+                    command.Dispose();
+                    this.connection?.Close();
+                }
 
                 return true;
             }

@@ -41,11 +41,11 @@ namespace pelnerix.Api.Repository
         private const string DELETE_SIGNATURE_SQL = "DELETE FROM Client WHERE Id = @id";
 
         /// <summary>
-        /// signature_id is not in this update, so a client's link to its Signature row is written
-        /// only when the client row is inserted.
+        /// signature_id is rewritten on every update, so a Signature row created or removed for an
+        /// existing client is linked or unlinked here.
         /// </summary>
         private const string UPDATE_SIGNATURE_SQL = @"UPDATE Client SET client = @client, my_email = @myEmail, only_email = @onlyEmail, 
-                                                      custom_html = @customHtml, client_my_name = @name, client_color = @client_color, 
+                                                      signature_id = @signature_id, custom_html = @customHtml, client_my_name = @name, client_color = @client_color, 
                                                     signature_file_name = @signature_file_name, last_updated = @last_updated, forreplies = @forreplies,
                                                     forforwards = @forforwards
                                                 WHERE Id = @id";
@@ -117,9 +117,12 @@ namespace pelnerix.Api.Repository
 
             try
             {
-                foreach (DbDataRecord record in SelectSqlCommand(GET_CLIENT_LIST_SQL))
+                using (SQLiteDataReader reader = SelectSqlCommand(GET_CLIENT_LIST_SQL))
                 {
-                    list.Add(BuildDefinition(record));
+                    foreach (DbDataRecord record in reader)
+                    {
+                        list.Add(BuildDefinition(record));
+                    }
                 }
             }
             catch (Exception e)
@@ -181,17 +184,21 @@ namespace pelnerix.Api.Repository
         {
             try
             {
-                SQLiteCommand sqlCommand =
+                using (SQLiteCommand sqlCommand =
                     new SQLiteCommand()
                     {
                         CommandText = GET_SINGLE_CLIENT_SQL
-                    };
-
-                sqlCommand.Parameters.AddWithValue("@id", id);
-
-                foreach (DbDataRecord record in SelectSqlCommand(sqlCommand))
+                    })
                 {
-                    return BuildDefinition(record);
+                    sqlCommand.Parameters.AddWithValue("@id", id);
+
+                    using (SQLiteDataReader reader = SelectSqlCommand(sqlCommand))
+                    {
+                        foreach (DbDataRecord record in reader)
+                        {
+                            return BuildDefinition(record);
+                        }
+                    }
                 }
             }
             catch (Exception e)
@@ -202,11 +209,11 @@ namespace pelnerix.Api.Repository
         }
 
         /// <summary>
-        /// An existing SignatureId with a blank Key deletes that Signature row; otherwise its HTML
-        /// is updated. Without a SignatureId, a Signature row is inserted only when KeyHTML is not
-        /// blank. The new id is stored on the definition before the client row is written, so
-        /// CreateSignature can link it. Finally, Id 0 inserts a client and anything else updates
-        /// it.
+        /// An existing SignatureId with a blank Key deletes that Signature row and resets SignatureId
+        /// to 0; otherwise its HTML is updated. Without a SignatureId, a Signature row is inserted
+        /// only when KeyHTML is not blank. The new id is stored on the definition before the client
+        /// row is written, so CreateSignature or Update can link it. Finally, Id 0 inserts a client
+        /// and anything else updates it.
         /// </summary>
         public void SaveSignature(SignatureDefinition signature)
         {
@@ -218,6 +225,7 @@ namespace pelnerix.Api.Repository
                 {
                     log.Info(string.Format("Signature key was existing, becase key is not existing removing: {0}", signature.SignatureId));
                     RemoveSignature(signature.SignatureId);
+                    signature.SignatureId = 0;
                 }
                 else
                 {
@@ -583,6 +591,7 @@ namespace pelnerix.Api.Repository
             sqlCommand.Parameters.AddWithValue("@client", signature.Client);
             sqlCommand.Parameters.AddWithValue("@myEmail", signature.Email);
             sqlCommand.Parameters.AddWithValue("@onlyEmail", signature.ShortEmail);
+            sqlCommand.Parameters.AddWithValue("@signature_id", signature.SignatureId > 0 ? (object)signature.SignatureId : null);
             sqlCommand.Parameters.AddWithValue("@customHtml", signature.HTML);
             sqlCommand.Parameters.AddWithValue("@name", signature.Name);
             sqlCommand.Parameters.AddWithValue("@client_color", signature.ClientColor);
