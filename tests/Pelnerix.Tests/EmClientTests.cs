@@ -1,17 +1,22 @@
 using System;
 using System.Data.SQLite;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Text;
+using System.Threading;
 using MailClient.Accounts;
 using Microsoft.Win32;
 using pelnerix.Models;
+using pelnerix.Models.EmClient;
 using Xunit;
 
 namespace MailClient.Accounts
 {
     // Account record as eM Client stores it; the extra fields add the other record kinds
-    // (member reference, string/primitive/rectangular arrays, runs of nulls, boxed primitive).
+    // (member reference, string/primitive/rectangular arrays, runs of nulls, boxed primitive,
+    // decimal, char).
     [Serializable]
     public class AccountConfiguration
     {
@@ -31,6 +36,8 @@ namespace MailClient.Accounts
         public byte[] data = { 1, 2, 3 };
         public int[,] grid = { { 1, 2 }, { 3, 4 } };
         public object boxed = 5;
+        public decimal rate = 1.5m;
+        public char initial = 'é';
         public DateTime created = new DateTime(2020, 1, 2);
 
         public MailAccountConfiguration(string name) : base(name)
@@ -105,21 +112,30 @@ namespace Pelnerix.Tests
             }
         }
 
-        [Fact]
-        public void Detection_lists_the_account_by_its_stored_name()
+        // Registry open commands usually quote the executable and pass arguments after it.
+        [Theory]
+        [InlineData("{0}")]
+        [InlineData("\"{0}\" \"%1\"")]
+        public void Detection_lists_the_account_by_its_stored_name(string command)
         {
+            var exe = Path.Combine(root, "MailClient.exe");
+            using (var key = Registry.LocalMachine.CreateSubKey(CommandKey)) key.SetValue(null, string.Format(command, exe));
             var client = new eMClientEmailClient();
             Assert.True(client.Installed);
+            Assert.Equal(exe, client.ExePath);
             var account = Assert.Single(client.Accounts);
             Assert.Equal(AccountName, account.Name);
             Assert.Equal("acc1", account.ProfileName);
         }
 
+        // closed: eM Client is not running, so the -shm and -wal files are gone.
         [Theory]
-        [InlineData(true, false)]
-        [InlineData(false, true)]
-        public void Install_stores_the_snippet_and_sets_only_the_chosen_guids(bool replies, bool forwards)
+        [InlineData(true, false, false)]
+        [InlineData(false, true, true)]
+        public void Install_stores_the_snippet_and_sets_only_the_chosen_guids(bool replies, bool forwards, bool closed)
         {
+            if (closed)
+                foreach (var file in Directory.GetFiles(dataDir, "*.dat-*")) File.Delete(file);
             var client = new eMClientEmailClient();
             var definition = new SignatureDefinition { Name = "Work", HTML = "<b>Jane</b>", ForReplies = replies, ForForwards = forwards };
 
@@ -148,6 +164,43 @@ namespace Pelnerix.Tests
 
             client.UninstallSignature(client.Accounts[0], definition);
             Assert.Equal(0L, Query("Snippets", "select count(*)" + where));
+        }
+
+        [Fact]
+        public void Decimal_reads_in_invariant_form_under_a_comma_culture()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var analyzer = new SerializationAnalyzer();
+                analyzer.Read(new MemoryStream(Serialize(new MailAccountConfiguration(AccountName))));
+                var config = analyzer.SerialObjectsFound.Values.OfType<ClassInfo>().First(c => c.Name == typeof(MailAccountConfiguration).FullName);
+                Assert.Equal(1.5m, config.Members.First(m => m.Name == "rate").Value);
+            }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
+        }
+
+        // Each read echoes exactly the bytes it took, and nothing while blocked.
+        [Fact]
+        public void Reader_echoes_each_read_once_and_nothing_while_blocked()
+        {
+            var input = new MemoryStream();
+            using (var w = new BinaryWriter(input, Encoding.UTF8, true)) { w.Write('é'); w.Write('x'); w.Write("ab"); w.Write(new byte[] { 1, 2 }); w.Write('c'); w.Write((byte)9); }
+            var output = new MemoryStream();
+            var reader = new BinaryReaderAndWriter(new MemoryStream(input.ToArray()), output, Encoding.UTF8);
+            reader.ReadChar();
+            reader.Read();
+            reader.Output.Flush();
+            Assert.Equal(input.ToArray().Take(3), output.ToArray());
+
+            reader.BlockCopy();
+            reader.ReadString();
+            reader.Read(new byte[2], 0, 2);
+            reader.Read(new char[1], 0, 1);
+            reader.ReadByte();
+            reader.Output.Flush();
+            Assert.Equal(3, output.Length);
         }
     }
 }

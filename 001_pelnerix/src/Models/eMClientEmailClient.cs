@@ -103,8 +103,8 @@ namespace pelnerix.Models
         }
 
         /// <summary>
-        /// Reads the default value of the mail client's open command and takes it as the executable
-        /// path; the version comes from that file's ProductVersion.
+        /// Reads the default value of the mail client's open command and takes its executable path
+        /// from it; the version comes from that file's ProductVersion.
         /// </summary>
         protected virtual bool GetExecutablePath()
         {
@@ -119,8 +119,10 @@ namespace pelnerix.Models
                         // open the command
                         if (keyExePath.GetValue(null) != null)
                         {
-                            // extract the exe file path
-                            this.ExePath = (Path.GetFullPath((string)keyExePath.GetValue(null)));
+                            // extract the exe file path: the quoted first part of a command such as
+                            // "C:\...\MailClient.exe" "%1", or else the whole value
+                            var command = (string)keyExePath.GetValue(null);
+                            this.ExePath = (Path.GetFullPath(command.StartsWith("\"") ? command.Split('"')[1] : command));
                             log.Info("Path for eM Client = " + this.ExePath);
 
                             // extract the exe version

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 
@@ -284,7 +285,7 @@ internal static class TypeHelper
                         break;
                     case PrimitiveTypeEnumeration.Decimal:
                         var tmp = (analyzer.reader.ReadString());
-                        valueHolder.Value = decimal.Parse(tmp);
+                        valueHolder.Value = decimal.Parse(tmp, CultureInfo.InvariantCulture);
                         break;
                     case PrimitiveTypeEnumeration.Double:
                         valueHolder.Value = analyzer.reader.ReadDouble();

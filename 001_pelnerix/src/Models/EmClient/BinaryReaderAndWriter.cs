@@ -88,11 +88,11 @@ namespace pelnerix.Models.EmClient
         public override String ReadString()
         {
             // The string is read while blocked, then written again through BinaryWriter, which
-            // restores the same length-prefixed form; the closing unblock also clears any block
-            // the caller had set.
+            // restores the same length-prefixed form; the caller's own block is kept.
+            bool blocked = _blockCopy;
             _blockCopy = true;
             String result = base.ReadString();
-            _blockCopy = false;
+            _blockCopy = blocked;
             if (!_blockCopy) _output.Write(result);
             return result;
         }
@@ -140,7 +140,11 @@ namespace pelnerix.Models.EmClient
 
         public override Char ReadChar()
         {
+            // base.ReadChar reads through the overridden Read, so that echo is blocked here.
+            bool blocked = _blockCopy;
+            _blockCopy = true;
             Char result = base.ReadChar();
+            _blockCopy = blocked;
             if (!_blockCopy) _output.Write(result);
             return result;
         }
@@ -164,9 +168,8 @@ namespace pelnerix.Models.EmClient
         public override int Read()
         {
             int result = base.Read();
-            // Echoes the int return value as four bytes, including -1 at end of stream, not as the
-            // single character that was read.
-            if (!_blockCopy) _output.Write(result);
+            // Echoes the character that was read; nothing at end of stream.
+            if (!_blockCopy && result != -1) _output.Write((char)result);
             return result;
         }
 
@@ -174,9 +177,9 @@ namespace pelnerix.Models.EmClient
         public override int Read(byte[] buffer, int index, int count)
         {
             // Copies exactly as many items as were read, which can be fewer than count near the
-            // end, and ignores the block flag.
+            // end.
             int result = base.Read(buffer, index, count);
-            _output.Write(buffer, index, result);
+            if (!_blockCopy) _output.Write(buffer, index, result);
             return result;
         }
 
@@ -184,7 +187,7 @@ namespace pelnerix.Models.EmClient
         public override int Read(char[] buffer, int index, int count)
         {
             int result = base.Read(buffer, index, count);
-            _output.Write(buffer, index, result);
+            if (!_blockCopy) _output.Write(buffer, index, result);
             return result;
         }
 

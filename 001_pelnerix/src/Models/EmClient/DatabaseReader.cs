@@ -46,7 +46,8 @@ namespace pelnerix.Models.EmClient
         /// <summary>
         /// Copies the file next to itself, with "_bak" before the extension, and replaces any older
         /// backup. For path "X\Snippets.dat" and ".dat-wal", it copies "X\Snippets.dat-wal" to
-        /// "X\Snippets_bak.dat-wal". File.Copy throws if the source file is missing.
+        /// "X\Snippets_bak.dat-wal". A missing file (no -shm or -wal while the client is closed)
+        /// leaves no backup of it.
         /// </summary>
         private void BackupSingleFile(string path, string extension)
         {
@@ -55,12 +56,12 @@ namespace pelnerix.Models.EmClient
             // File.Copy without overwrite throws when the target exists, so the old backup is
             // deleted first.
             if (File.Exists(backup)) { File.Delete(backup); }
-            File.Copy(original, backup);
+            if (File.Exists(original)) File.Copy(original, backup);
         }
 
         /// <summary>
         /// In WAL mode SQLite keeps recent changes in the -shm and -wal files, so all three files
-        /// are copied. If any copy throws, the database is neither opened nor written.
+        /// are copied when present. If any copy throws, the database is neither opened nor written.
         /// </summary>
         private void MakeDatabaseBackup(string path)
         {
@@ -80,14 +81,17 @@ namespace pelnerix.Models.EmClient
             using (var catcon = new SQLiteConnection($"Data Source={ofile}; Read Only=True"))
             {
                 catcon.Open();
-                var reader = new SQLiteCommand(SQL_GET_ACCOUNTS, catcon).ExecuteReader();
-                while (reader.Read())
+                using (var query = new SQLiteCommand(SQL_GET_ACCOUNTS, catcon))
+                using (var reader = query.ExecuteReader())
                 {
-                    var folder = reader["key"].ToString();
-                    // Only keys that name an existing folder under DatabasesPath become accounts.
-                    // Other rows are skipped.
-                    if (Directory.Exists(Path.Combine(DatabasesPath, folder)))
-                        accounts.Add(ParseAccount(folder, (byte[])reader["value"]));
+                    while (reader.Read())
+                    {
+                        var folder = reader["key"].ToString();
+                        // Only keys that name an existing folder under DatabasesPath become
+                        // accounts. Other rows are skipped.
+                        if (Directory.Exists(Path.Combine(DatabasesPath, folder)))
+                            accounts.Add(ParseAccount(folder, (byte[])reader["value"]));
+                    }
                 }
                 return accounts;
             }
@@ -161,10 +165,12 @@ namespace pelnerix.Models.EmClient
             using (var catcon = new SQLiteConnection($"Data Source={ofile};"))
             {
                 catcon.Open();
-                var query = new SQLiteCommand(SQL_GET_SIGNATURE, catcon);
-                query.Parameters.AddWithValue("uniqueId", fileName);
-                var reader = query.ExecuteReader();
-                return reader.Read();
+                using (var query = new SQLiteCommand(SQL_GET_SIGNATURE, catcon))
+                {
+                    query.Parameters.AddWithValue("uniqueId", fileName);
+                    using (var reader = query.ExecuteReader())
+                        return reader.Read();
+                }
             }
         }
 
