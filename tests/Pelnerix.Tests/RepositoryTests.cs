@@ -78,16 +78,20 @@ namespace Pelnerix.Tests
         }
 
         [Theory]
-        [InlineData(false)] // a client saved without a key
-        [InlineData(true)]  // a client whose key was cleared and saved
-        public void A_key_entered_for_a_saved_client_is_linked_to_it(bool keyCleared)
+        [InlineData(false, false)] // a client saved without a key
+        [InlineData(true, true)]   // a client whose key was cleared and saved
+        [InlineData(true, false)]  // a client whose key was replaced
+        public void A_key_entered_for_a_saved_client_is_linked_to_it(bool keyed, bool keyCleared)
         {
-            var def = new SignatureDefinition { Client = "Mailbird", Email = "b@x.org", Name = "Sig", Key = keyCleared ? "K-1" : "", KeyHTML = keyCleared ? "<p>old</p>" : "" };
+            var def = new SignatureDefinition { Client = "Mailbird", Email = "b@x.org", Name = "Sig", Key = keyed ? "K-1" : "", KeyHTML = keyed ? "<p>old</p>" : "" };
             using (var repo = new Repository())
             {
                 repo.SaveSignature(def);
-                def.Key = def.KeyHTML = "";
-                repo.SaveSignature(def);
+                if (keyCleared)
+                {
+                    def.Key = def.KeyHTML = "";
+                    repo.SaveSignature(def);
+                }
                 def.Key = "K-2"; def.KeyHTML = "<p>key</p>";
                 repo.SaveSignature(def);
             }

@@ -546,8 +546,7 @@ namespace pelnerix.Api.Repository
         }
 
         /// <summary>
-        /// The row must match both key and id, so a key that differs from the stored one changes
-        /// nothing.
+        /// The row is found by id; a key that differs from the stored one replaces it.
         /// </summary>
         private void UpdateSignature(string key, string signature, int id)
         {
@@ -555,7 +554,7 @@ namespace pelnerix.Api.Repository
                     new SQLiteCommand()
                     {
                         CommandText =
-                        "UPDATE Signature SET signature_string = @signature WHERE key = @key and id = @id"
+                        "UPDATE Signature SET key = @key, signature_string = @signature WHERE id = @id"
                     };
 
             sqlCommand.Parameters.AddWithValue("@signature", signature);
