@@ -154,8 +154,8 @@ namespace pelnerix
         }
 
         /// <summary>
-        /// Clears the registry selection before deleting the file; any exception is logged and
-        /// turned into false.
+        /// Clears the registry selection before deleting the file, and keeps the file when that
+        /// fails; any exception is logged and turned into false.
         /// </summary>
         public override bool UninstallSignature(IEmailAccount account, SignatureDefinition definition)
         {
@@ -164,7 +164,10 @@ namespace pelnerix
                 string name = BaseEmailClient.ValidateSignatureName(definition.Name);
                 string path = GetSignaturePath(name);
 
-                UninstallInstallSignatureRegistry(account, path);
+                if (!UninstallInstallSignatureRegistry(account, path))
+                {
+                    return false;
+                }
 
                 if (System.IO.File.Exists(path))
                 {
@@ -209,6 +212,11 @@ namespace pelnerix
                             definition.SignatureFileName = filename;
                         }
 
+                    }
+                    else
+                    {
+                        rename = false;
+                        return false;
                     }
                 }
                 else
@@ -425,7 +433,7 @@ namespace pelnerix
                     {
                         if (string.IsNullOrWhiteSpace(account.BackupNewSig))
                         {
-                            accountKey.DeleteValue("New Signature");
+                            accountKey.DeleteValue("New Signature", false);
                         }
                         else
                         {
@@ -437,7 +445,7 @@ namespace pelnerix
                     {
                         if (string.IsNullOrWhiteSpace(account.BackupFwdSig))
                         {
-                            accountKey.DeleteValue("Reply-Forward Signature");
+                            accountKey.DeleteValue("Reply-Forward Signature", false);
                         }
                         else
                         {

@@ -223,8 +223,8 @@ namespace pelnerix
             if (!found)
             {
                 // With no preference lines, the position stays 0 and the new line goes after the
-                // file's first line.
-                NewPrefsLines.Insert(foundInsertAfterPosition + 1, pref.GetPreferenceLine());
+                // file's first line, or is the only line of an empty file.
+                NewPrefsLines.Insert(Math.Min(foundInsertAfterPosition + 1, NewPrefsLines.Count), pref.GetPreferenceLine());
                 UnsavedChanges = true;
             }
             return found;

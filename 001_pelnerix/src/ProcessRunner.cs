@@ -50,7 +50,7 @@ namespace pelnerix
         /// <returns></returns>
         public bool IsRunning()
         {
-            GetRunningProcesses();
+            GetRunningProcesses()?.ToList().ForEach(p => p.Dispose());
             return !Closed;
         }
 
@@ -62,7 +62,8 @@ namespace pelnerix
         {
             // Processes are matched by file name. A single match is accepted without a path check.
             // With several matches, only those whose executable path equals ExePath (ignoring
-            // case) are kept. That filtered result may be empty while Closed stays false.
+            // case) are kept and the others disposed. That filtered result may be empty while
+            // Closed stays false.
             Process[] processes = Process.GetProcessesByName(ProcessName);
             Closed = false;
             if (processes.Length == 1)
@@ -71,16 +72,18 @@ namespace pelnerix
             }
             if (processes.Length > 1)
             {
-                return processes.Where(p => ProcessExecutablePath(p).Equals(ExePath, StringComparison.InvariantCultureIgnoreCase)).ToArray();
+                var matching = processes.Where(p => ProcessExecutablePath(p).Equals(ExePath, StringComparison.InvariantCultureIgnoreCase)).ToArray();
+                processes.Except(matching).ToList().ForEach(p => p.Dispose());
+                return matching;
             }
             Closed = true;
             return null;
         }
 
         /// <summary>
-        /// Returns true when nothing is running. Each process is asked to close its main window and
-        /// given up to 5 s. The waits run in parallel, so several processes take about 5 s in total
-        /// rather than 5 s each.
+        /// Returns true, and sets Closed, when nothing is running. Each process is asked to close its
+        /// main window and given up to 5 s. The waits run in parallel, so several processes take
+        /// about 5 s in total rather than 5 s each.
         /// </summary>
         private bool CloseAll(IEmailClient client)
         {
@@ -104,7 +107,11 @@ namespace pelnerix
                             log.Info("Sending close message to " + client.DisplayName);
                         }
                         p.CloseMainWindow();
-                        closed &= p.WaitForExit(5000);
+                        if (!p.WaitForExit(5000))
+                        {
+                            // Only false is written, so parallel waits cannot lose it.
+                            closed = false;
+                        }
                     });
             }
             finally
@@ -113,6 +120,7 @@ namespace pelnerix
                 processList.ForEach(p => p.Dispose());
             }
 
+            Closed = closed;
             return closed;
         }
 
@@ -169,7 +177,7 @@ namespace pelnerix
         {
             try
             {
-                System.Diagnostics.Process.Start(ExePath);
+                System.Diagnostics.Process.Start(ExePath)?.Dispose();
                 Closed = false;
             }
             catch (Exception ex)
@@ -181,7 +189,10 @@ namespace pelnerix
             return true;
         }
 
-        public void Restart()
+        /// <summary>
+        /// Returns false when the program was closed and could not be started again.
+        /// </summary>
+        public bool Restart()
         {
             // Starts the program only if this instance saw it closed, so a program left running is
             // not launched twice.
@@ -189,14 +200,16 @@ namespace pelnerix
             {
                 try
                 {
-                    System.Diagnostics.Process.Start(ExePath);
+                    System.Diagnostics.Process.Start(ExePath)?.Dispose();
                     Closed = false;
                 }
                 catch (Exception ex)
                 {
                     log.Debug(ExePath + " pelnerix:" + ex.Message + ex.StackTrace.ToString());
+                    return false;
                 }
             }
+            return true;
         }
 
         private static string ProcessExecutablePath(Process process)
@@ -211,18 +224,20 @@ namespace pelnerix
             catch
             {
                 var query = "SELECT ExecutablePath, ProcessID FROM Win32_Process";
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
-
-                foreach (ManagementObject item in searcher.Get())
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
+                using (ManagementObjectCollection results = searcher.Get())
                 {
-                    object id = item["ProcessID"];
-                    object path = item["ExecutablePath"];
-
-                    if (path != null)
+                    foreach (ManagementObject item in results)
                     {
+                        object id = item["ProcessID"];
+                        object path = item["ExecutablePath"];
 
-                        if (id.ToString() == process.Id.ToString())
-                            return Path.GetFullPath(path.ToString());
+                        if (path != null)
+                        {
+
+                            if (id.ToString() == process.Id.ToString())
+                                return Path.GetFullPath(path.ToString());
+                        }
                     }
                 }
             }

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Microsoft.Win32;
 using pelnerix;
 using pelnerix.Models;
@@ -158,6 +161,39 @@ namespace Pelnerix.Tests
             Assert.False(client.InstallSignature(client.Accounts[1], definition));
             Assert.Equal(prefs, File.ReadAllText(PrefsPath("Thunderbird")));
             Assert.False(File.Exists(Path.Combine(root, "programdata", "jalnezo", "pelnerix", "signatures", "Thunderbird", "One.html")));
+        }
+
+        [Fact]
+        public void Preference_is_added_to_an_empty_prefs_file()
+        {
+            string path = Path.Combine(root, "prefs.js");
+            Directory.CreateDirectory(root);
+            File.WriteAllText(path, "");
+            using (var prefs = new PreferenceEnumerator(path, "Thunderbird"))
+            {
+                Assert.False(prefs.ReplaceIfPreference(new Preference { FullName = "mail.identity.id1.sig_on_fwd", Value = "true" }));
+                prefs.SaveChanges();
+            }
+            Assert.Equal(new[] { "user_pref(\"mail.identity.id1.sig_on_fwd\", true);" }, File.ReadAllLines(path));
+        }
+
+        [Fact]
+        public void Program_closed_without_asking_is_started_again_by_restart()
+        {
+            var client = Setup("Thunderbird", @"SOFTWARE\Mozilla\Mozilla Thunderbird");
+            // The launcher logs each start, then runs a 1 s program under its own name (Mono names a script's process after its shell).
+            string name = "tb" + Guid.NewGuid().ToString("N").Substring(0, 8), launcher = Path.Combine(root, name);
+            Directory.CreateDirectory(Path.Combine(root, "bin"));
+            File.Copy("/bin/sleep", Path.Combine(root, "bin", name));
+            File.WriteAllText(launcher, "#!/bin/sh\necho >> \"$0.log\"\nexec \"${0%/*}/bin/" + name + "\" 1\n");
+            Process.Start("chmod", $"+x \"{launcher}\" \"{Path.Combine(root, "bin", name)}\"").WaitForExit();
+            var runner = new ProcessRunner(launcher, true);
+
+            Assert.True(runner.Start() && SpinWait.SpinUntil(runner.IsRunning, 5000));
+            // Close itself shows WPF dialogs when this fails, so its automatic step is called.
+            Assert.True((bool)typeof(ProcessRunner).GetMethod("CloseAll", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(runner, new object[] { client }));
+            Assert.True(runner.Restart());
+            Assert.True(SpinWait.SpinUntil(() => File.ReadAllLines(launcher + ".log").Length == 2, 5000));
         }
     }
 }

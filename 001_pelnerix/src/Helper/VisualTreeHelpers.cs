@@ -32,7 +32,13 @@ namespace pelnerix.Helper
                 else if (!string.IsNullOrEmpty(childName))
                 {
                     // If the child's name is set for search
-                    if (!(child is FrameworkElement frameworkElement) || frameworkElement.Name != childName) continue;
+                    if (!(child is FrameworkElement frameworkElement) || frameworkElement.Name != childName)
+                    {
+                        // A child of the type but of another name may hold the named one.
+                        foundChild = FindChild<T>(child, childName);
+                        if (foundChild != null) break;
+                        continue;
+                    }
 
                     // if the child's name is of the request name
                     foundChild = (T)child;
