@@ -395,7 +395,8 @@ namespace pelnerix.ViewModels
 
                 if (string.IsNullOrEmpty(Definition.SignatureFileName))
                 {
-                    string fileName = BaseEmailClient.ValidateSignatureName(key);
+                    string baseName = BaseEmailClient.ValidateSignatureName(key);
+                    string fileName = baseName;
                     int i = 1;
                     // Adds a suffix until the name is unique, e.g. key "abc" gives "abc-01", then
                     // "abc-02". The suffix follows the ValidateSignatureName result, and past 99 it
@@ -403,7 +404,7 @@ namespace pelnerix.ViewModels
                     while (_mainViewModel.Signatures.FirstOrDefault(d => string.Equals(d.Definition.SignatureFileName, fileName)) != null)
                     {
                         string number = "00" + (i++).ToString();
-                        fileName = BaseEmailClient.ValidateSignatureName(key) + "-" + number.Substring(number.Length - 2);
+                        fileName = baseName + "-" + number.Substring(number.Length - 2);
                     }
                     Definition.SignatureFileName = fileName;
                 }
