@@ -65,13 +65,13 @@ namespace VelmeRio
                 {
                     log.Error("Log file clean-up failed", ex);
                 }
-                bool aIsNewInstance = false;
+                bool isNewInstance = false;
 
                 // The first instance keeps ownership until OnStop releases it. Because the mutex
                 // is machine-wide, a second service process sees createdNew false.
-                singleServiceInstanceMutex = new Mutex(true, _serviceUnique, out aIsNewInstance);
+                singleServiceInstanceMutex = new Mutex(true, _serviceUnique, out isNewInstance);
 
-                if (aIsNewInstance)
+                if (isNewInstance)
                 {
                     log.Debug("Service starting (first instance)");
                 }
@@ -147,10 +147,10 @@ namespace VelmeRio
                 try
                 {
                     // Registry64 reads the 64-bit view even from a 32-bit process. A missing key
-                    // makes sk1 null, and the catch returns false.
+                    // makes key null, and the catch returns false.
                     using (RegistryKey hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-                    using (RegistryKey sk1 = hklm.OpenSubKey($@"{pelnerix.Brand.RegistryKey}", false))
-                        installerPath = (string)sk1.GetValue("InstallLocation");
+                    using (RegistryKey key = hklm.OpenSubKey(pelnerix.Brand.RegistryKey, false))
+                        installerPath = (string)key.GetValue("InstallLocation");
                 }
                 catch(Exception ex)
                 {
@@ -180,7 +180,7 @@ namespace VelmeRio
 
                 // Not awaited. The method returns once the process has started, and the caller
                 // then stops the service.
-                Process p = Process.Start(runUpdaterArgs);
+                Process.Start(runUpdaterArgs);
                 log.Info("Updater started - " + runUpdaterArgs.FileName + ", finished execution.");
                 return true;
             }
@@ -219,8 +219,8 @@ namespace VelmeRio
 
                 // Must equal the desktop app's own mutex name, for example
                 // Global\{B75E6B71-EFE6-4F7B-8D63-05EA32454A21}jdoe for the default brand.
-                var amutexName = $@"Global\{_unique}{currentUsername}";
-                using var applicationMutex = new Mutex(true, amutexName, out bool createdNew);
+                var mutexName = $@"Global\{_unique}{currentUsername}";
+                using var applicationMutex = new Mutex(true, mutexName, out bool createdNew);
 
                 // createdNew means no app instance holds the mutex; it is released at once, so the
                 // app can start again if the update does not go ahead.
