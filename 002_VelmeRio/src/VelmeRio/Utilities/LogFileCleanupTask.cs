@@ -40,7 +40,7 @@ namespace VelmeRio.Utilities
         /// </summary>
         public void CleanUp()
         {
-            var fullPath = string.Empty;
+            var logDirectory = string.Empty;
 
             // Only the first repository is used. log4net must be configured before this call.
             ILoggerRepository repository = LogManager.GetAllRepositories().FirstOrDefault();
@@ -67,13 +67,13 @@ namespace VelmeRio.Utilities
                 for (int i = 0; i < rolling.MaxSizeRollBackups; i++)
                 {
                     // Must match the appender's file name pattern exactly. Lookup ignores case.
-                    var fileNameX = "PelnerixUpdaterService_" + DateTime.Now.AddDays(-i).ToString("dd.MM.yyyy") + ".log";
-                    validFileNames.Add(fileNameX);
+                    var fileName = "PelnerixUpdaterService_" + DateTime.Now.AddDays(-i).ToString("dd.MM.yyyy") + ".log";
+                    validFileNames.Add(fileName);
                 }
 
-                fullPath = Path.GetDirectoryName(rolling.File);
+                logDirectory = Path.GetDirectoryName(rolling.File);
 
-                CleanUp(fullPath, validFileNames);
+                CleanUp(logDirectory, validFileNames);
             }
         }
 
