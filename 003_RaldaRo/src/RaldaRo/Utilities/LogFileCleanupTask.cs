@@ -14,7 +14,6 @@ namespace RaldaRo.Utilities
         public void CleanUp()
         {
             string directory = string.Empty;
-            string logFileName = string.Empty;
 
             //Using log4net repository, find the RollingFileAppender
             var repository = log4net.LogManager.GetAllRepositories().FirstOrDefault();
@@ -34,7 +33,6 @@ namespace RaldaRo.Utilities
                 // Let's create list of valid file names -> the ones in today archive list
                 HashSet<string> validFileNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-                DateTime currentTime = DateTime.Now;
                 for (int i = 0; i < appender.MaxSizeRollBackups; i++)
                 {
                     string fileName = "RaldaRo" + "_" + DateTime.Now.AddDays(-i).ToString("dd.MM.yyyy") + ".log";
@@ -43,9 +41,6 @@ namespace RaldaRo.Utilities
 
                 //According to configuration, get the configured directory.
                 directory = Path.GetDirectoryName(appender.File);
-
-                //Get the log file name from the appender.
-                logFileName = Path.GetFileName(appender.File);
 
                 CleanUp(directory, validFileNames);
             }
