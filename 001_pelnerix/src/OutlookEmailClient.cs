@@ -164,7 +164,7 @@ namespace pelnerix
                 string name = BaseEmailClient.ValidateSignatureName(definition.Name);
                 string path = GetSignaturePath(name);
 
-                if (!UninstallInstallSignatureRegistry(account, path))
+                if (!UninstallSignatureRegistry(account, path))
                 {
                     return false;
                 }
@@ -356,7 +356,7 @@ namespace pelnerix
             return false;
         }
 
-        protected virtual bool UninstallInstallSignatureRegistry(IEmailAccount account, string path)
+        protected virtual bool UninstallSignatureRegistry(IEmailAccount account, string path)
         {
             log.Error("Install signature to registry not implemented for " + Name + " email client.");
             return false;

@@ -164,7 +164,7 @@ namespace pelnerix
             }
         }
 
-        protected override bool UninstallInstallSignatureRegistry(IEmailAccount account, string path)
+        protected override bool UninstallSignatureRegistry(IEmailAccount account, string path)
         {
             if (account != null && account.ProfilesKey != null)
             {
