@@ -32,7 +32,7 @@ namespace pelnerix
 		public string BackupFwdSig { get; set; }
 		public string BackupReplySig { get; set; }
 
-		private string _DisplayName;
+		private string _displayName;
 		/// <summary>
 		/// Example: display name "Work" with Name "Sales" gives "Work (Sales)"; a blank display
 		/// name yields Name alone.
@@ -41,19 +41,19 @@ namespace pelnerix
 		{
 			get
 			{
-				if (String.IsNullOrWhiteSpace(_DisplayName))
+				if (String.IsNullOrWhiteSpace(_displayName))
 				{
 					return this.Name;
 				}
 				if (!String.IsNullOrWhiteSpace(this.Name))
 				{
-					return _DisplayName + " (" + this.Name + ")";
+					return _displayName + " (" + this.Name + ")";
 				}
-				return _DisplayName;
+				return _displayName;
 			}
 			set
 			{
-				_DisplayName = value;
+				_displayName = value;
 			}
 		}
 
