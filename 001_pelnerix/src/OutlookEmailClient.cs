@@ -91,7 +91,7 @@ namespace pelnerix
             }
         }
 
-        public override int StatisticsId => 3;
+        public override int StatisticsId => (int)StatisticsIds.Outlook;
 
         public bool SignatureExists(string name)
         {
@@ -498,7 +498,7 @@ namespace pelnerix
                         // Get all accounts
                         foreach (string outlookProfileNum in outlookProfileKey.GetSubKeyNames())
                         {
-                            ReadSubKeys(profileName, outlookProfile, outlookProfileKey, outlookProfileNum);
+                            ReadAccountSubKey(profileName, outlookProfile, outlookProfileKey, outlookProfileNum);
                         }
                     }
                     else
@@ -517,7 +517,7 @@ namespace pelnerix
         /// Adds at most one account per subkey: a named account first, otherwise a placeholder when
         /// an "Account UID" value exists.
         /// </summary>
-        private void ReadSubKeys(string profileName, string outlookProfile, RegistryKey outlookProfileKey, string outlookProfileNum)
+        private void ReadAccountSubKey(string profileName, string outlookProfile, RegistryKey outlookProfileKey, string outlookProfileNum)
         {
             log.Debug("GetAccountsRegistryKey - Checking subkey: " + outlookProfileNum);
             using (var accountKey = outlookProfileKey.OpenSubKey(outlookProfileNum, false))
