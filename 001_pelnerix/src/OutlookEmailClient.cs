@@ -242,7 +242,6 @@ namespace pelnerix
         /// </summary>
         protected virtual bool GetExecutablePath()
         {
-            bool retVal = false;
             log.Info("Checking Outlook registry entries " + Version + ", Registry: " + (this.RegView == RegistryView.Registry32 ? "32" : "64"));
 
             // Version >= 14.0
@@ -281,7 +280,7 @@ namespace pelnerix
 
             log.Info("Path for Outlook " + Version + " not found.");
 
-            return retVal;
+            return false;
         }
 
         /// <summary>
