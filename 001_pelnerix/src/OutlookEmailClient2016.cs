@@ -38,51 +38,51 @@ namespace pelnerix
                 Version = "16.0";
                 Name = "Outlook 2016";
                 string productName = "";
-                string _loggingExample = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "office_checker.vbs");
+                string officeCheckerPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "office_checker.vbs");
 
                 var productReg = new Regex("Config ProductName *(?'product'.*)");
                 // Example: "BuildNumber 16.0.10325.20118" gives Version "16.0" and, since 10325 >
                 // 9999, "Outlook 2019".
                 var buildReg = new Regex("BuildNumber *(?'major'[0-9]*)\\.(?'minor'[0-9]*)\\.(?'build'[0-9]*)\\.(?'rev'[0-9]*)");
 
-                var logger = new System.Diagnostics.Process()
+                var officeChecker = new System.Diagnostics.Process()
                 {
                     StartInfo = new System.Diagnostics.ProcessStartInfo()
                     {
                         FileName = "cscript",
-                        Arguments = $"\"{_loggingExample}\" /basic /quiet /logfolder \"%appdata%/esrdata/logs\"",
+                        Arguments = $"\"{officeCheckerPath}\" /basic /quiet /logfolder \"%appdata%/esrdata/logs\"",
                         WindowStyle = ProcessWindowStyle.Hidden,
                     }
                 };
 
-                logger.Start();
+                officeChecker.Start();
                 // Blocks the constructor until the script finishes.
-                logger.WaitForExit();
-                logger.Close();
+                officeChecker.WaitForExit();
+                officeChecker.Close();
 
-                string _logFolderPath = Environment.ExpandEnvironmentVariables("%appdata%/esrdata/logs");
+                string logFolderPath = Environment.ExpandEnvironmentVariables("%appdata%/esrdata/logs");
                 // Throws IndexOutOfRange when no log matches, which the catch below turns into the
                 // defaults.
-                string[] _logFile = Directory.GetFiles(_logFolderPath, "*ROIScan.log");
-                string _roiScanLog = Path.Combine(_logFolderPath, _logFile[0]);
-                if (File.Exists(_roiScanLog))
+                string[] logFiles = Directory.GetFiles(logFolderPath, "*ROIScan.log");
+                string roiScanLog = Path.Combine(logFolderPath, logFiles[0]);
+                if (File.Exists(roiScanLog))
                 {
-                    using (StreamReader sr = File.OpenText(_roiScanLog))
+                    using (StreamReader sr = File.OpenText(roiScanLog))
                     {
                         // Later matching lines overwrite earlier ones, so the last match wins.
-                        foreach (string l in sr.ReadToEnd().Split('\n'))
+                        foreach (string line in sr.ReadToEnd().Split('\n'))
                         {
-                            Match match = productReg.Match(l);
+                            Match match = productReg.Match(line);
                             if (match.Success)
                             {
-                                productName = match.Groups["product"].Value.ToString();
+                                productName = match.Groups["product"].Value;
                             }
-                            match = buildReg.Match(l);
+                            match = buildReg.Match(line);
                             if (match.Success)
                             {
-                                Version = match.Groups["major"].Value.ToString() + "." + match.Groups["minor"].Value.ToString();
+                                Version = match.Groups["major"].Value + "." + match.Groups["minor"].Value;
                                 //if build number > 9999, its new ClickToRun = Outlook 2019
-                                if (Int32.Parse(match.Groups["build"].Value.ToString()) > 9999)
+                                if (Int32.Parse(match.Groups["build"].Value) > 9999)
                                 {
                                     Name = "Outlook 2019";
                                     _statisticsId = (int)StatisticsIds.Outlook2019;
