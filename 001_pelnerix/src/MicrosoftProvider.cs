@@ -133,9 +133,9 @@ namespace pelnerix
 					{
 						using (var outlookKey = versionKey.OpenSubKey(versionKeyName, false))
 						{
-							foreach (var outlookVersion in outlookKey.GetSubKeyNames())
+							foreach (var outlookSubKeyName in outlookKey.GetSubKeyNames())
 							{
-								if (outlookVersion.Equals("InstallRoot", StringComparison.OrdinalIgnoreCase))
+								if (outlookSubKeyName.Equals("InstallRoot", StringComparison.OrdinalIgnoreCase))
 								{
 									var client = MakeOutlookClient(officeVersion, regView);
 									if (client == null)
