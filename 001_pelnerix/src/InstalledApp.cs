@@ -47,9 +47,9 @@ namespace pelnerix
                 using (var hkLocal = Registry.LocalMachine.OpenSubKey(key))
                 {
                     // hkLocal is null if the key cannot be opened, and then this line throws.
-                    foreach (string subkey_name in hkLocal.GetSubKeyNames())
+                    foreach (string subkeyName in hkLocal.GetSubKeyNames())
                     {
-                        using (var subkey = hkLocal.OpenSubKey(subkey_name))
+                        using (var subkey = hkLocal.OpenSubKey(subkeyName))
                         {
                             InstalledApp app = new InstalledApp();
                             app.Name = subkey.GetValue("DisplayName", "").ToString();
@@ -59,7 +59,7 @@ namespace pelnerix
 
                             // Entries without a DisplayName still get listed under their subkey
                             // name, e.g. a GUID key.
-                            string id = string.IsNullOrWhiteSpace(app.Name) == false  ? app.Name.ToLower() : subkey_name.ToLower();
+                            string id = string.IsNullOrWhiteSpace(app.Name) == false  ? app.Name.ToLower() : subkeyName.ToLower();
                             if (string.IsNullOrWhiteSpace(id))
                                 throw new InvalidOperationException("Installed application has no identifier");
 
