@@ -124,9 +124,9 @@ namespace pelnerix.Helper
                 providers.Add(new T());
                 return true;
             }
-            catch (Exception microsoftClientsException)
+            catch (Exception providerException)
             {
-                log.Error("Failed to gather " + name + " email clients: " + microsoftClientsException.Message);
+                log.Error("Failed to gather " + name + " email clients: " + providerException.Message);
                 return false;
             }
         }
