@@ -21,7 +21,7 @@ namespace pelnerix.Helper
             {
                 var child = VisualTreeHelper.GetChild(parent, i);
                 // If the child is not of the request child type child
-                if (!(child is T childType))
+                if (!(child is T))
                 {
                     // recursively drill down the tree
                     foundChild = FindChild<T>(child, childName);
