@@ -60,12 +60,12 @@ namespace pelnerix
         public List<string> GetCurrentPreferenceLines()
         {
             string line;
-            List<string> NewFirefoxPreferences = new List<string>();
+            List<string> lines = new List<string>();
             while ((line = PrefsReader.ReadLine()) != null)
             {
-                NewFirefoxPreferences.Add(line);
+                lines.Add(line);
             }
-            return NewFirefoxPreferences;
+            return lines;
         }
 
         /// <summary>
