@@ -314,11 +314,11 @@ namespace pelnerix.Api.Repository
         {
             sqlCommand.Connection = _connection;
 
-            object clientId = sqlCommand.ExecuteScalar();
+            object scalar = sqlCommand.ExecuteScalar();
 
-            if (clientId != null)
+            if (scalar != null)
             {
-                return int.Parse(clientId.ToString());
+                return int.Parse(scalar.ToString());
             }
 
             return 0;
@@ -453,11 +453,11 @@ namespace pelnerix.Api.Repository
         {
             sqlCommand.Connection = conn;
 
-            object clientId = sqlCommand.ExecuteScalar();
+            object scalar = sqlCommand.ExecuteScalar();
 
-            if (clientId != null)
+            if (scalar != null)
             {
-                return int.Parse(clientId.ToString());
+                return int.Parse(scalar.ToString());
             }
 
             return 0;
@@ -471,11 +471,11 @@ namespace pelnerix.Api.Repository
         {
             sqlCommand.Connection = _connection;
 
-            object clientId = sqlCommand.ExecuteScalar();
+            object scalar = sqlCommand.ExecuteScalar();
 
-            if (clientId != null)
+            if (scalar != null)
             {
-                return int.Parse(clientId.ToString());
+                return int.Parse(scalar.ToString());
             }
 
             return 0;
