@@ -25,7 +25,7 @@ namespace pelnerix.Provisioning
             // Clients of no known family or without accounts are skipped; OrderBy is stable, so
             // non-Outlook clients keep the caller's order.
             foreach (var client in clients.Where(c => c != null && ClientFamilies.Of(c) != null && c.Accounts != null && c.Accounts.Count > 0)
-                                          .OrderBy(c => ClientFamilies.Of(c) == "Outlook" ? 0 : 1))
+                                          .OrderBy(c => ClientFamilies.Of(c) == ClientFamilies.Outlook ? 0 : 1))
             {
                 // A seed naming a family only matches that family, compared case-sensitively.
                 if (seed.ClientFamily != null && !string.Equals(ClientFamilies.Of(client), seed.ClientFamily, StringComparison.Ordinal))
