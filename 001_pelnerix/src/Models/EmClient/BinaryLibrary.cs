@@ -8,11 +8,9 @@ namespace pelnerix.Models.EmClient
 {
     public class BinaryLibrary
     {
-        // fields
         public int LibraryID;
         public string Name;
         public long recordLength;
-        // methods
         public BinaryLibrary()
         {
         }
@@ -63,13 +61,13 @@ public class ClassInfo : SerialObject, ICloneable
     /// </summary>
     internal void ReadTypeInfo(SerializationAnalyzer analyzer)
     {
-        foreach (var i in Members)
+        foreach (var member in Members)
         {
-            i.BinaryType = (BinaryTypeEnumeration)analyzer.reader.ReadByte();
+            member.BinaryType = (BinaryTypeEnumeration)analyzer.reader.ReadByte();
         }
-        foreach (var i in Members)
+        foreach (var member in Members)
         {
-            TypeHelper.GetTypeAdditionalInfo(i, analyzer);
+            TypeHelper.GetTypeAdditionalInfo(member, analyzer);
         }
     }
 
@@ -78,12 +76,12 @@ public class ClassInfo : SerialObject, ICloneable
     /// when the class, the member or the reference is absent, so 0 means none and callers test for
     /// it before comparing.
     /// </summary>
-    private int GetObjectId(SerializationAnalyzer analyzer, string value)
+    private int GetObjectId(SerializationAnalyzer analyzer, string memberName)
     {
         var target = analyzer.SerialObjectsFound.Select(r => r.Value).OfType<ClassInfo>().FirstOrDefault(r => r.Name.Equals("MailClient.Accounts.MailAccountConfiguration", StringComparison.InvariantCultureIgnoreCase));
         if (target != null)
         {
-            var memberInfo = target.Members.FirstOrDefault(r => r.Name.Equals(value, StringComparison.InvariantCultureIgnoreCase));
+            var memberInfo = target.Members.FirstOrDefault(r => r.Name.Equals(memberName, StringComparison.InvariantCultureIgnoreCase));
             if (memberInfo != null && memberInfo.ValueRefID != null)
                 return (int)memberInfo.ValueRefID;
 
@@ -127,13 +125,13 @@ public class ClassInfo : SerialObject, ICloneable
     {
         if (Name.Equals("System.Guid") && newValue != Guid.Empty)
         {
-            foreach (var i in Members)
+            foreach (var member in Members)
             {
-                var fieldValue = GetFieldValue(i.Name, newValue);
+                var fieldValue = GetFieldValue(member.Name, newValue);
                 // The stored value is still read so the input moves past it. The matching field of
                 // newValue is then written to Output.
                 analyzer.reader.BlockCopy();
-                TypeHelper.GetTypeValue(i, i, analyzer);
+                TypeHelper.GetTypeValue(member, member, analyzer);
                 // dynamic picks the Write overload from the field's runtime type, so each field is
                 // written at its own width.
                 analyzer.reader.Output.Write((dynamic)fieldValue);
@@ -144,9 +142,9 @@ public class ClassInfo : SerialObject, ICloneable
 
     public void ReadValueInfo(SerializationAnalyzer analyzer)
     {
-        foreach (var i in Members)
+        foreach (var member in Members)
         {
-            TypeHelper.GetTypeValue(i, i, analyzer);
+            TypeHelper.GetTypeValue(member, member, analyzer);
         }
     }
 
@@ -171,12 +169,12 @@ public class ClassInfo : SerialObject, ICloneable
 public class MemberInfo : TypeHoldingThing, ValueHoldingThing, ICloneable
 {
     public string Name;
-    // Smth via  TypeHoldingThing:
+    // Members of TypeHoldingThing:
     public SerialObject RelevantObject { get; set; }
     public BinaryTypeEnumeration? BinaryType { get; set; }
     public PrimitiveTypeEnumeration? PrimitiveType { get; set; }
     public ClassTypeInfo TypeInfo { get; set; }
-    // Smth via ValueHoldingThisg:
+    // Members of ValueHoldingThing:
     public object Value { get; set; }
     /// <summary>
     /// Holds what ParseRecord returned for a referenced record. Callers cast it to int.
