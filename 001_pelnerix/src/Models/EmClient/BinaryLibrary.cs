@@ -183,7 +183,7 @@ public class MemberInfo : TypeHoldingThing, ValueHoldingThing, ICloneable
 
     public object Clone()
     {
-        return (MemberInfo)this.MemberwiseClone();
+        return this.MemberwiseClone();
     }
 }
 public class ClassTypeInfo
@@ -282,8 +282,7 @@ internal static class TypeHelper
                         valueHolder.Value = DateTime.FromBinary(analyzer.reader.ReadInt64());
                         break;
                     case PrimitiveTypeEnumeration.Decimal:
-                        var tmp = (analyzer.reader.ReadString());
-                        valueHolder.Value = decimal.Parse(tmp, CultureInfo.InvariantCulture);
+                        valueHolder.Value = decimal.Parse(analyzer.reader.ReadString(), CultureInfo.InvariantCulture);
                         break;
                     case PrimitiveTypeEnumeration.Double:
                         valueHolder.Value = analyzer.reader.ReadDouble();
