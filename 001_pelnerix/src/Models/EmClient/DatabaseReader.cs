@@ -18,7 +18,7 @@ namespace pelnerix.Models.EmClient
         /// <summary>
         /// Full class name of the account configuration record, matched ignoring case.
         /// </summary>
-        private const string DICTIONARY_PREFIX = "MailClient.Accounts.MailAccountConfiguration";
+        private const string ACCOUNT_CONFIGURATION_CLASS = "MailClient.Accounts.MailAccountConfiguration";
         private const string SIGNATURES_DATABASE = "Snippets.dat";
         private const string ACCOUNTS_DATABASE = "Accounts.dat";
         private const string SQL_GET_ACCOUNTS = "select * from Accounts";
@@ -78,10 +78,10 @@ namespace pelnerix.Models.EmClient
         {
             var accounts = new List<IEmailAccount>();
             var ofile = Path.Combine(DatabasesPath, ACCOUNTS_DATABASE);
-            using (var catcon = new SQLiteConnection($"Data Source={ofile}; Read Only=True"))
+            using (var connection = new SQLiteConnection($"Data Source={ofile}; Read Only=True"))
             {
-                catcon.Open();
-                using (var query = new SQLiteCommand(SQL_GET_ACCOUNTS, catcon))
+                connection.Open();
+                using (var query = new SQLiteCommand(SQL_GET_ACCOUNTS, connection))
                 using (var reader = query.ExecuteReader())
                 {
                     while (reader.Read())
@@ -108,15 +108,15 @@ namespace pelnerix.Models.EmClient
             var analyzer = new SerializationAnalyzer();
             analyzer.Read(new MemoryStream(accountData));
             var name = folder;
-            var ci = analyzer.SerialObjectsFound.Values.OfType<ClassInfo>().FirstOrDefault(r => r.Name.Equals(DICTIONARY_PREFIX, StringComparison.InvariantCultureIgnoreCase));
-            if (ci != null)
+            var configuration = analyzer.SerialObjectsFound.Values.OfType<ClassInfo>().FirstOrDefault(r => r.Name.Equals(ACCOUNT_CONFIGURATION_CLASS, StringComparison.InvariantCultureIgnoreCase));
+            if (configuration != null)
             {
-                var ifaceName = ci.Members.FirstOrDefault<MemberInfo>(r => r.Name.Equals($"AccountConfiguration+accountName", StringComparison.InvariantCultureIgnoreCase));
-                if (ifaceName != null && ifaceName.ValueRefID != null)
+                var accountNameMember = configuration.Members.FirstOrDefault<MemberInfo>(r => r.Name.Equals($"AccountConfiguration+accountName", StringComparison.InvariantCultureIgnoreCase));
+                if (accountNameMember != null && accountNameMember.ValueRefID != null)
                 {
-                    int oid = (int)ifaceName.ValueRefID;
-                    if (analyzer.SerialObjectsFound[oid] is ObjectString)
-                        name = (analyzer.SerialObjectsFound[oid] as ObjectString).String;
+                    int objectId = (int)accountNameMember.ValueRefID;
+                    if (analyzer.SerialObjectsFound[objectId] is ObjectString)
+                        name = (analyzer.SerialObjectsFound[objectId] as ObjectString).String;
                 }
             }
             acc.Name = name;
@@ -131,10 +131,10 @@ namespace pelnerix.Models.EmClient
         {
             var ofile = Path.Combine(DatabasesPath, SIGNATURES_DATABASE);
             MakeDatabaseBackup(ofile);
-            using (var catcon = new SQLiteConnection($"Data Source={ofile};"))
+            using (var connection = new SQLiteConnection($"Data Source={ofile};"))
             {
-                catcon.Open();
-                var query = new SQLiteCommand(SQL_DELETE_SIGNATURE, catcon);
+                connection.Open();
+                var query = new SQLiteCommand(SQL_DELETE_SIGNATURE, connection);
                 query.Parameters.AddWithValue("uniqueId", fileName);
                 query.ExecuteNonQuery();
             }
@@ -147,10 +147,10 @@ namespace pelnerix.Models.EmClient
             var result = fileName;
             var ofile = Path.Combine(DatabasesPath, SIGNATURES_DATABASE);
             MakeDatabaseBackup(ofile);
-            using (var catcon = new SQLiteConnection($"Data Source={ofile};"))
+            using (var connection = new SQLiteConnection($"Data Source={ofile};"))
             {
-                catcon.Open();
-                var query = new SQLiteCommand(SQL_RENAME_SIGNATURE, catcon);
+                connection.Open();
+                var query = new SQLiteCommand(SQL_RENAME_SIGNATURE, connection);
                 query.Parameters.AddWithValue("uniqueId", fileName);
                 query.Parameters.AddWithValue("name", newName);
                 query.ExecuteNonQuery();
@@ -162,10 +162,10 @@ namespace pelnerix.Models.EmClient
         {
             var ofile = Path.Combine(DatabasesPath, SIGNATURES_DATABASE);
             MakeDatabaseBackup(ofile);
-            using (var catcon = new SQLiteConnection($"Data Source={ofile};"))
+            using (var connection = new SQLiteConnection($"Data Source={ofile};"))
             {
-                catcon.Open();
-                using (var query = new SQLiteCommand(SQL_GET_SIGNATURE, catcon))
+                connection.Open();
+                using (var query = new SQLiteCommand(SQL_GET_SIGNATURE, connection))
                 {
                     query.Parameters.AddWithValue("uniqueId", fileName);
                     using (var reader = query.ExecuteReader())
@@ -177,14 +177,14 @@ namespace pelnerix.Models.EmClient
         public void SetDefaults(string key, string guid, SignatureDefinition definition)
         {
             // A malformed guid throws here, before any backup or write.
-            var set = Guid.Parse(guid);
+            var signatureGuid = Guid.Parse(guid);
             var ofile = Path.Combine(DatabasesPath, ACCOUNTS_DATABASE);
             MakeDatabaseBackup(ofile);
-            using (var catcon = new SQLiteConnection($"Data Source={ofile};"))
+            using (var connection = new SQLiteConnection($"Data Source={ofile};"))
             {
-                catcon.Open();
+                connection.Open();
                 byte[] data;
-                using (var query = new SQLiteCommand(SQL_GET_ACCOUNT, catcon))
+                using (var query = new SQLiteCommand(SQL_GET_ACCOUNT, connection))
                 {
                     query.Parameters.AddWithValue("key", key);
                     using (var reader = query.ExecuteReader())
@@ -199,17 +199,17 @@ namespace pelnerix.Models.EmClient
                 var analyzer = new SerializationAnalyzer();
                 // New mails always get the signature. Replies and forwards get it only when the
                 // definition asks for them.
-                analyzer.SignatureForNew = set;
-                if (definition.ForForwards) analyzer.SignatureForForwards = set;
-                if (definition.ForReplies) analyzer.SignatureForReplies = set;
+                analyzer.SignatureForNew = signatureGuid;
+                if (definition.ForForwards) analyzer.SignatureForForwards = signatureGuid;
+                if (definition.ForReplies) analyzer.SignatureForReplies = signatureGuid;
                 // The analyzer copies the stored bytes while parsing them. Guid members named
                 // after the signature settings receive the values set above, and the result
                 // overwrites the whole value.
-                var data2 = analyzer.CopyStream(new MemoryStream(data));
-                using (var query = new SQLiteCommand(SQL_UPDATE_ACCOUNT, catcon))
+                var updatedData = analyzer.CopyStream(new MemoryStream(data));
+                using (var query = new SQLiteCommand(SQL_UPDATE_ACCOUNT, connection))
                 {
                     query.Parameters.AddWithValue("key", key);
-                    query.Parameters.AddWithValue("value", data2);
+                    query.Parameters.AddWithValue("value", updatedData);
                     query.ExecuteNonQuery();
                 }
             }
@@ -227,17 +227,17 @@ namespace pelnerix.Models.EmClient
             var result = fileName;
             var ofile = Path.Combine(DatabasesPath, SIGNATURES_DATABASE);
             MakeDatabaseBackup(ofile);
-            using (var catcon = new SQLiteConnection($"Data Source={ofile};"))
+            using (var connection = new SQLiteConnection($"Data Source={ofile};"))
             {
-                catcon.Open();
-                var query = new SQLiteCommand(SQL_GET_SIGNATURE, catcon);
+                connection.Open();
+                var query = new SQLiteCommand(SQL_GET_SIGNATURE, connection);
                 query.Parameters.AddWithValue("uniqueId", fileName);
                 var reader = query.ExecuteReader();
                 if (reader.Read())
                 {
                     // The reader is closed before another command runs on the same connection.
                     reader.Close();
-                    var update = new SQLiteCommand(SQL_UPDATE_SIGNATURE, catcon);
+                    var update = new SQLiteCommand(SQL_UPDATE_SIGNATURE, connection);
                     update.Parameters.AddWithValue("uniqueId", fileName);
                     update.Parameters.AddWithValue("name", name);
                     update.Parameters.AddWithValue("body", content);
@@ -250,7 +250,7 @@ namespace pelnerix.Models.EmClient
                     // all.
                     var newId = Guid.NewGuid().ToString("D");
                     result = newId;
-                    var insert = new SQLiteCommand(SQL_INSERT_SIGNATURE, catcon);
+                    var insert = new SQLiteCommand(SQL_INSERT_SIGNATURE, connection);
                     insert.Parameters.AddWithValue("uniqueId", newId);
                     insert.Parameters.AddWithValue("name", name);
                     insert.Parameters.AddWithValue("body", content);
