@@ -144,7 +144,6 @@ namespace pelnerix.Models.EmClient
         /// </summary>
         public string RenameSignature(string fileName, string oldName, string newName)
         {
-            var result = fileName;
             var ofile = Path.Combine(DatabasesPath, SIGNATURES_DATABASE);
             MakeDatabaseBackup(ofile);
             using (var connection = new SQLiteConnection($"Data Source={ofile};"))
@@ -155,7 +154,7 @@ namespace pelnerix.Models.EmClient
                 query.Parameters.AddWithValue("name", newName);
                 query.ExecuteNonQuery();
             }
-            return result;
+            return fileName;
         }
 
         public bool IsSignature(string fileName)
