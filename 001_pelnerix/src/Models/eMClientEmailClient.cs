@@ -108,7 +108,6 @@ namespace pelnerix.Models
         /// </summary>
         protected virtual bool GetExecutablePath()
         {
-            bool retVal = false;
             log.Info("Checking eM Client registry entry");
             using (RegistryKey hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default))
             {
@@ -139,7 +138,7 @@ namespace pelnerix.Models
             // Version is unset on this path, so the log shows an empty version.
             log.Info("Path for Client " + this.Version + " not found.");
 
-            return retVal;
+            return false;
         }
     }
 }
