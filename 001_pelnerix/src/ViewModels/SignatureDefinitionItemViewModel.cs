@@ -156,7 +156,7 @@ namespace pelnerix.ViewModels
                 int count = KeyNotFoundTracker.Increment(key);
                 log.Warn($"Signature key {key} not found on server ({count}/3 consecutive polls)");
 
-                if (count >= 3)
+                if (count >= KeyNotFoundTracker.UninstallThreshold)
                 {
                     // Only remove when both the client and the account are still
                     // installed - otherwise there is nothing left that could still

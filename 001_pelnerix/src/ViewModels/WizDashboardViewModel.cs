@@ -291,9 +291,9 @@ namespace pelnerix.ViewModels
 
 			IsActionInProgress = true;
 
-			// A period of -1 makes the timer fire once; it runs on a thread-pool thread, not the
+			// A period of Timeout.Infinite makes the timer fire once; it runs on a thread-pool thread, not the
 			// UI thread.
-			_endAnimation = new Timer(EndAnimation, null, 5000, -1);
+			_endAnimation = new Timer(EndAnimation, null, 5000, Timeout.Infinite);
 		}
 
 
