@@ -18,17 +18,17 @@ namespace pelnerix.Utilities
         /// </summary>
         public static string ReadResource(string path)
         {
-            string json = "";
+            string content = "";
             // An unknown resource path yields a null stream, and the reader constructor then
             // throws ArgumentNullException; nothing is caught here.
             using (System.IO.Stream stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(path))
             {
                 using (System.IO.StreamReader reader = new System.IO.StreamReader(stream))
                 {
-                    json = reader.ReadToEnd();
+                    content = reader.ReadToEnd();
                 }
             }
-            return json;
+            return content;
         }
     }
 }

@@ -109,7 +109,7 @@ namespace pelnerix.Utilities
             return key != null && key.StartsWith(SigStudioKeyPrefix, StringComparison.OrdinalIgnoreCase);
         }
 
-        public static void CreateBugReport(ApplicationMainViewModel ParentViewModel, ILog log)
+        public static void CreateBugReport(ApplicationMainViewModel parentViewModel, ILog log)
         {
             try
             {

@@ -454,13 +454,13 @@ namespace pelnerix.ViewModels
         public ObservableCollection<SignatureDefinitionItemViewModel> Signatures { get; private set; }
 
 
-        string _hTMLPreview;
+        string _htmlPreview;
         public string HTMLPreview
         {
-            get => _hTMLPreview;
+            get => _htmlPreview;
             set
             {
-                _hTMLPreview = value;
+                _htmlPreview = value;
                 RaisePropertyChanged("HTMLPreview");
             }
         }
@@ -549,7 +549,7 @@ namespace pelnerix.ViewModels
         private SafeRelayCommand _bugReport = null;
         public SafeRelayCommand BugReport => _bugReport ?? (_bugReport = new SafeRelayCommand(() =>
         {
-            SignatureMethods.CreateBugReport(ParentViewModel: null, log: log);
+            SignatureMethods.CreateBugReport(parentViewModel: null, log: log);
         }));
 
         private SafeRelayCommand _askQuestion = null;
@@ -560,9 +560,9 @@ namespace pelnerix.ViewModels
             {
                 Process.Start(Brand.SupportUrl(Assembly.GetExecutingAssembly().GetName().Version.ToString()));
             }
-            catch (Exception en)
+            catch (Exception e)
             {
-                log.Error("Could not open the contact page in the browser", en);
+                log.Error("Could not open the contact page in the browser", e);
             }
         }));
 

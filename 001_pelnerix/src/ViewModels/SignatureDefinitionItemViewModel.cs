@@ -356,7 +356,7 @@ namespace pelnerix.ViewModels
             // The generated name is only assigned once. Format is HHmmssddMM plus the last two
             // year digits, e.g. 14:05:09 on 3 July 2024 gives "pelnerix140509030724".
             if (string.IsNullOrEmpty(Definition.SignatureFileName))
-                Definition.SignatureFileName = "pelnerix" + TD(d.Hour) + TD(d.Minute) + TD(d.Second) + TD(d.Day) + TD(d.Month) + TD(d.Year);
+                Definition.SignatureFileName = "pelnerix" + TwoDigits(d.Hour) + TwoDigits(d.Minute) + TwoDigits(d.Second) + TwoDigits(d.Day) + TwoDigits(d.Month) + TwoDigits(d.Year);
             return true;
         }
 
@@ -364,7 +364,7 @@ namespace pelnerix.ViewModels
         /// Zero-pads to two digits and keeps only the last two, e.g. 7 gives "07" and 2024 gives
         /// "24".
         /// </summary>
-        private string TD(int number)
+        private string TwoDigits(int number)
         {
             string result = "00" + number.ToString();
             return result.Substring(result.Length - 2);
