@@ -339,8 +339,7 @@ namespace pelnerix.ViewModels
                 _firstTime = false;
                 if (stringBuilder.Length > 0)
                 {
-                    SignatureNotificationMessage sm = new SignatureNotificationMessage(stringBuilder.ToString());
-                    Messenger.Default.Send(sm);
+                    Messenger.Default.Send(new SignatureNotificationMessage(stringBuilder.ToString()));
                 }
             }
             catch (Exception e)

@@ -285,9 +285,7 @@ namespace pelnerix.ViewModels
 		/// </summary>
 		private void RunAnimation(string animation)
 		{
-			var an = GetResources.ReadResource(animation);
-
-			ActionAnimation = an;
+			ActionAnimation = GetResources.ReadResource(animation);
 
 			IsActionInProgress = true;
 
