@@ -99,8 +99,6 @@ namespace pelnerix.ViewModels
 			ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 			_fallback = new BitmapImage(new Uri("pack://application:,,,/Resources/banner_fallback.png"));
 
-			
-			ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 			_banner = new BitmapImage();
 			_banner.BeginInit();
 			// BeginInit with a remote UriSource starts an asynchronous download; Banner shows the
