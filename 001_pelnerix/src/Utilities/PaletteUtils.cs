@@ -24,8 +24,7 @@ namespace pelnerix.Utilities
             // ordinal passes this check and throws on indexing.
             if(colors.Count <= ordinal)
             {
-                // defaultcolor
-                return 7638231;
+                return (int)PaletteColors.AppDefault;
             }
             else
             {
