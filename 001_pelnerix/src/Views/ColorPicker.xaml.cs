@@ -54,7 +54,6 @@ namespace pelnerix.Views
 
         private void InitializePalette()
         {
-            var temp = Enum.GetValues(typeof(PaletteColors));
             Palette = PaletteUtils.GetColors();
             RaisePropertyChanged("Palette");
             RaisePropertyChanged("SelectedItem");
@@ -70,11 +69,11 @@ namespace pelnerix.Views
                 var model = this.DataContext as WizDashboardViewModel;
                 if (model == null)
                     return null;
-                var colorHex = model.ParentViewModel.CurrentSignature.Definition.ClientColor;
+                var colorName = model.ParentViewModel.CurrentSignature.Definition.ClientColor;
                 int color;
                 try
                 {
-                    color = (int)Enum.Parse(typeof(PaletteColors), colorHex);
+                    color = (int)Enum.Parse(typeof(PaletteColors), colorName);
                 }
                 catch
                 {
