@@ -30,8 +30,8 @@ namespace pelnerix.Views
             {
                 return new RelayCommand(() =>
                 {
-                    TaskbarIcon ti = TaskbarIcon.GetParentTaskbarIcon(this);
-                    ti.CloseBalloon();
+                    TaskbarIcon taskbarIcon = TaskbarIcon.GetParentTaskbarIcon(this);
+                    taskbarIcon.CloseBalloon();
                 });
             }
         }

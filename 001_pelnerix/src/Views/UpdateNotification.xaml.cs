@@ -46,8 +46,8 @@ namespace pelnerix.Views
             {
                 return new RelayCommand(() =>
                 {
-                    TaskbarIcon ti = TaskbarIcon.GetParentTaskbarIcon(this);
-                    ti.CloseBalloon();
+                    TaskbarIcon taskbarIcon = TaskbarIcon.GetParentTaskbarIcon(this);
+                    taskbarIcon.CloseBalloon();
                 });
             }
         }
@@ -60,8 +60,8 @@ namespace pelnerix.Views
                 return;
             }
 
-            TaskbarIcon ti = TaskbarIcon.GetParentTaskbarIcon(this);
-            ti.ResetBalloonCloseTimer();
+            TaskbarIcon taskbarIcon = TaskbarIcon.GetParentTaskbarIcon(this);
+            taskbarIcon.ResetBalloonCloseTimer();
         }
 
         /// <summary>
@@ -69,8 +69,8 @@ namespace pelnerix.Views
         /// </summary>
         private void OnFadeOutCompleted(object sender, EventArgs e)
         {
-            Popup pp = (Popup)this.Parent;
-            pp.IsOpen = false;
+            Popup popup = (Popup)this.Parent;
+            popup.IsOpen = false;
         }      
     }
 }

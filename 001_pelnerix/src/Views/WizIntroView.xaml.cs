@@ -32,8 +32,8 @@ namespace pelnerix.Views
         {
             try
             {
-                string str = GetResources.ReadResource("pelnerix.Resources.Animations.pelnerix-first-animation-logo.svg");
-                this.Intro.LoadHtml(str);
+                string animationSvg = GetResources.ReadResource("pelnerix.Resources.Animations.pelnerix-first-animation-logo.svg");
+                this.Intro.LoadHtml(animationSvg);
                 this.SetTopMargin(120);
                 // One-shot: due after 5500 ms, period Infinite so it never repeats.
                 this._switchAnimationTimer = new Timer(this.SecondMovie, null, 5500, Timeout.Infinite);
@@ -59,10 +59,10 @@ namespace pelnerix.Views
             }
             try
             {
-                string str = GetResources.ReadResource("pelnerix.Resources.Animations.pelnerix-first-animation-speech-intro-17-09-19.svg");
+                string animationSvg = GetResources.ReadResource("pelnerix.Resources.Animations.pelnerix-first-animation-speech-intro-17-09-19.svg");
                 // Hidden while the new content loads and the margin shifts, then shown again.
                 this.Intro.Visibility = Visibility.Hidden;
-                this.Intro.LoadHtml(str);
+                this.Intro.LoadHtml(animationSvg);
                 this.SetTopMargin(28);
                 this.Intro.Visibility = Visibility.Visible;
                 // The speech intro plays 1000 ms before the loop takes over.
@@ -83,9 +83,9 @@ namespace pelnerix.Views
             }
             try
             {
-                string str = GetResources.ReadResource("pelnerix.Resources.Animations.pelnerix-first-animation-speech-loop-17-09-19.svg");
+                string animationSvg = GetResources.ReadResource("pelnerix.Resources.Animations.pelnerix-first-animation-speech-loop-17-09-19.svg");
                 this.Intro.Visibility = Visibility.Hidden;
-                this.Intro.LoadHtml(str);
+                this.Intro.LoadHtml(animationSvg);
                 this.SetTopMargin(28);
                 this.Intro.Visibility = Visibility.Visible;
             }
