@@ -26,22 +26,22 @@ namespace pelnerix.Utilities {
         }
 
         private static ExpandoObject SetGuid(this ExpandoObject input) {
-            var Guid = "";
+            var guid = "";
             // CreateSubKey opens the key or creates it, so the install id can be stored on first
-            // use; if it yields null, Guid stays empty and the record carries an empty id.
+            // use; if it yields null, guid stays empty and the record carries an empty id.
             using (var key = Registry.CurrentUser.CreateSubKey(REGISTRY_KEY_LOCATION)) {
                 if (key != null) {
-                    Guid = RegistryHelper.GetRegValueAsString(key, STATISTICS_GUID_NAME);
+                    guid = RegistryHelper.GetRegValueAsString(key, STATISTICS_GUID_NAME);
                     // A missing or blank value gets a new id, written back so every later record
                     // from this user reuses it.
-                    if (string.IsNullOrWhiteSpace(Guid)) {
+                    if (string.IsNullOrWhiteSpace(guid)) {
                         // Format "P" gives the hex digits with hyphens inside parentheses.
-                        Guid = System.Guid.NewGuid().ToString("P");
-                        RegistryHelper.SetRegValueFromString(key, STATISTICS_GUID_NAME, Guid, RegistryValueKind.String);
+                        guid = Guid.NewGuid().ToString("P");
+                        RegistryHelper.SetRegValueFromString(key, STATISTICS_GUID_NAME, guid, RegistryValueKind.String);
                     }
                 }
             }
-            ((dynamic)input).Guid = Guid;
+            ((dynamic)input).Guid = guid;
             return input;
         }
 
