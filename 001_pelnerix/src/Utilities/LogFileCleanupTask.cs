@@ -35,11 +35,11 @@ namespace pelnerix.Utilities
             var appender = repo.GetAppenders().Where(x => x.GetType() == typeof(RollingFileAppender)).FirstOrDefault();
             if (appender != null)
             {
-                RollingFileAppender rfa = appender as RollingFileAppender;
+                RollingFileAppender rollingFileAppender = appender as RollingFileAppender;
 
                 HashSet<string> allowedFileNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 // Keep the log files of the last days covered by the roll backups
-                for (int i = 0; i < rfa.MaxSizeRollBackups; i++)
+                for (int i = 0; i < rollingFileAppender.MaxSizeRollBackups; i++)
                 {
                     // Names must match the files on disk exactly; with MaxSizeRollBackups 3 this
                     // keeps today and the two previous days. Zero or a negative value keeps none.
@@ -47,7 +47,7 @@ namespace pelnerix.Utilities
                     allowedFileNames.Add(fileName);
                 }
 
-                path = System.IO.Path.GetDirectoryName(rfa.File);
+                path = System.IO.Path.GetDirectoryName(rollingFileAppender.File);
 
                 CleanUp(path, allowedFileNames);
             }
