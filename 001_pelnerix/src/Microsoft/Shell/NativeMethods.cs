@@ -18,19 +18,19 @@ namespace Microsoft.Shell
             var ptrToStringArray = IntPtr.Zero;
             try
             {
-                var number = 0;
-                ptrToStringArray = _CommandLineToArgvW(cmdLine, out number);
+                var numArgs = 0;
+                ptrToStringArray = _CommandLineToArgvW(cmdLine, out numArgs);
                 if (ptrToStringArray == IntPtr.Zero)
                     throw new Win32Exception();
-                var strArray = new string[number];
-                for (var index = 0; index < number; ++index)
+                var args = new string[numArgs];
+                for (var index = 0; index < numArgs; ++index)
                 {
                     // Entries are pointer-sized, so the offset scales with process bitness (4 or 8
                     // bytes per entry).
                     var ptr = Marshal.ReadIntPtr(ptrToStringArray, index * Marshal.SizeOf(typeof(IntPtr)));
-                    strArray[index] = Marshal.PtrToStringUni(ptr);
+                    args[index] = Marshal.PtrToStringUni(ptr);
                 }
-                return strArray;
+                return args;
             }
             finally
             {
