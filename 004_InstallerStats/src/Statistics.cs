@@ -21,25 +21,25 @@ namespace InstallerStats {
         /// The id lives under HKCU, so it is per Windows user and reused on every later call.
         /// </summary>
         static ExpandoObject SetGuid(this ExpandoObject input) {
-            string Guid = "";
-            // CreateSubKey creates the key on first use; if it returns null, an empty Guid is sent
+            string guid = "";
+            // CreateSubKey creates the key on first use; if it returns null, an empty guid is sent
             // and nothing is stored.
             using (RegistryKey baseKey = Registry.CurrentUser.CreateSubKey(REGISTRY_KEY_LOCATION)) {
                 if (baseKey != null) {
-                    Guid = RegistryHelper.GetRegValueAsString(baseKey, STATISTICS_GUID_NAME);
+                    guid = RegistryHelper.GetRegValueAsString(baseKey, STATISTICS_GUID_NAME);
                     // A blank stored value is replaced too, not just a missing one.
-                    if (string.IsNullOrWhiteSpace(Guid)) {
+                    if (string.IsNullOrWhiteSpace(guid)) {
                         // Format "P" gives braces-free hyphenated digits in parentheses, 38
                         // characters.
-                        Guid = System.Guid.NewGuid().ToString("P");
+                        guid = Guid.NewGuid().ToString("P");
                         RegistryHelper.SetRegValueFromString(baseKey, STATISTICS_GUID_NAME,
-                            Guid, RegistryValueKind.String);
+                            guid, RegistryValueKind.String);
                     }
                 }
             }
 
             dynamic statistics = input;
-            statistics.Guid = Guid;
+            statistics.Guid = guid;
             return input;
         }
 
